@@ -114,7 +114,7 @@ namespace IxveVio
         public void RecallPreset(ushort id) { Execute((ushort)DeviceOperation.RecallPreset, "{\"id\":" + id.ToString() + "}"); }
         public void SetMode(string mode)
         {
-            Execute((ushort)DeviceOperation.SetMode, JsonValue.Object().Set("mode", JsonValue.From(mode)).ToString());
+            Execute((ushort)DeviceOperation.SetWorkMode, JsonValue.Object().Set("mode", JsonValue.From(mode)).ToString());
         }
         /// <summary>
         /// Check order: session, defined operation, parseable JSON, object kind. Each failure is
@@ -331,22 +331,22 @@ namespace IxveVio
         }
         public void SetDockGain(string gain)
         {
-            if (!DockReady((ushort)DeviceOperation.SetOutputAudio)) return;
+            if (!DockReady((ushort)DeviceOperation.SetOutputGain)) return;
             double value;
             // Parsing uses the invariant culture, so "1.5" is accepted and "1,5" is not. The range
             // -40..+20 dB is inclusive.
             if (!double.TryParse(gain, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value) ||
                 double.IsNaN(value) || double.IsInfinity(value) || value < -40 || value > 20)
             {
-                ReportOperationFailure((ushort)DeviceOperation.SetOutputAudio, CanonicalError.InvalidParameter, "Gain must be a number from -40 to +20 dB.");
+                ReportOperationFailure((ushort)DeviceOperation.SetOutputGain, CanonicalError.InvalidParameter, "Gain must be a number from -40 to +20 dB.");
                 return;
             }
-            Execute((ushort)DeviceOperation.SetOutputAudio, JsonValue.Object().Set("gain", JsonValue.From(value)).ToString());
+            Execute((ushort)DeviceOperation.SetOutputGain, JsonValue.Object().Set("gain", JsonValue.From(value)).ToString());
         }
         public void SetDockFourK(string target)
         {
-            if (DockReady((ushort)DeviceOperation.SetFourK))
-                Execute((ushort)DeviceOperation.SetFourK, JsonValue.Object().Set("interface", JsonValue.From((target ?? "").ToUpperInvariant())).ToString());
+            if (DockReady((ushort)DeviceOperation.SetFourKOwner))
+                Execute((ushort)DeviceOperation.SetFourKOwner, JsonValue.Object().Set("interface", JsonValue.From((target ?? "").ToUpperInvariant())).ToString());
         }
         public void ApplyDockResolutionSlot(ushort slot, ushort audio, string color)
         {
@@ -449,12 +449,12 @@ namespace IxveVio
         public TorsarenCubeX1StatusHandler CubeX1StatusCallback { get; set; }
         public void CubeX1SetPanel(ushort id)
         {
-            if (id == 0) { ReportOperationFailure((ushort)DeviceOperation.SelectPanel, CanonicalError.InvalidParameter, "Panel ID must be positive."); return; }
+            if (id == 0) { ReportOperationFailure((ushort)DeviceOperation.GetMatrixPanel, CanonicalError.InvalidParameter, "Panel ID must be positive."); return; }
             _matrixPanel = id;
-            // The panel is watched and republished before SelectPanel is queued. The stored panel
+            // The panel is watched and republished before GetMatrixPanel is queued. The stored panel
             // id changes even without a session.
             if (_bridge.Session != null) { _bridge.Session.WatchMatrixPanel(id); PublishMatrix(_bridge.Session.State); }
-            Execute((ushort)DeviceOperation.SelectPanel, JsonValue.Object().Set("panel_id", JsonValue.From((int)id)).ToString());
+            Execute((ushort)DeviceOperation.GetMatrixPanel, JsonValue.Object().Set("panel_id", JsonValue.From((int)id)).ToString());
         }
         public void CubeX1SetPage(ushort kind, ushort page)
         {
@@ -468,24 +468,24 @@ namespace IxveVio
         {
             // Input 0 is sent as JSON null. CubeX1SelectSource refuses 0, so clearing an output
             // goes through this method directly.
-            Execute((ushort)DeviceOperation.SelectMatrixSource, JsonValue.Object().Set("panel_id", JsonValue.From((int)panel)).Set("output_id", JsonValue.From((int)output)).Set("input_id", input == 0 ? JsonValue.Null() : JsonValue.From((int)input)).ToString());
+            Execute((ushort)DeviceOperation.MatrixRoute, JsonValue.Object().Set("panel_id", JsonValue.From((int)panel)).Set("output_id", JsonValue.From((int)output)).Set("input_id", input == 0 ? JsonValue.Null() : JsonValue.From((int)input)).ToString());
         }
         public void CubeX1SelectSource(ushort panel, ushort output, ushort input)
         {
-            if (input == 0) { ReportOperationFailure((ushort)DeviceOperation.SelectMatrixSource, CanonicalError.InvalidParameter, "Choose a positive source ID; use Clear Output to disconnect."); return; }
+            if (input == 0) { ReportOperationFailure((ushort)DeviceOperation.MatrixRoute, CanonicalError.InvalidParameter, "Choose a positive source ID; use Clear Output to disconnect."); return; }
             CubeX1Route(panel, output, input);
         }
         public void CubeX1Lock(ushort panel, ushort output, ushort locked)
         {
-            Execute((ushort)DeviceOperation.SetMatrixLock, JsonValue.Object().Set("panel_id", JsonValue.From((int)panel)).Set("output_id", JsonValue.From((int)output)).Set("lock", JsonValue.From(locked != 0)).ToString());
+            Execute((ushort)DeviceOperation.MatrixLock, JsonValue.Object().Set("panel_id", JsonValue.From((int)panel)).Set("output_id", JsonValue.From((int)output)).Set("lock", JsonValue.From(locked != 0)).ToString());
         }
         public void CubeX1Preset(ushort panel, ushort preset, string name, ushort action)
         {
-            if (action > 4) { ReportOperationFailure((ushort)DeviceOperation.SaveMatrixPreset, CanonicalError.InvalidParameter, "Invalid preset action."); return; }
-            // The action is added to SaveMatrixPreset's numeric value. Action 0 sends
-            // SaveMatrixPreset and 1–4 send the next four DeviceOperation values. Execute rejects
+            if (action > 4) { ReportOperationFailure((ushort)DeviceOperation.MatrixPresetAdd, CanonicalError.InvalidParameter, "Invalid preset action."); return; }
+            // The action is added to MatrixPresetAdd's numeric value. Action 0 sends
+            // MatrixPresetAdd and 1–4 send the next four DeviceOperation values. Execute rejects
             // a sum that is not a defined operation.
-            Execute((ushort)((ushort)DeviceOperation.SaveMatrixPreset + action), JsonValue.Object().Set("panel_id", JsonValue.From((int)panel)).Set("preset_id", JsonValue.From((int)preset)).Set("name", JsonValue.From(name ?? "")).ToString());
+            Execute((ushort)((ushort)DeviceOperation.MatrixPresetAdd + action), JsonValue.Object().Set("panel_id", JsonValue.From((int)panel)).Set("preset_id", JsonValue.From((int)preset)).Set("name", JsonValue.From(name ?? "")).ToString());
         }
         public void CubeX1PreparePull(ushort enabled) { Execute((ushort)DeviceOperation.SetPreparePull, JsonValue.Object().Set("prepare_pull", JsonValue.From(enabled != 0)).ToString()); }
         private void PublishMatrix(CanonicalState s)
@@ -539,9 +539,9 @@ namespace IxveVio
         public void SetCanvasTarget(string outputId, ushort positionId)
         {
             _canvasOutput = outputId ?? ""; _canvasPosition = positionId;
-            // The local target always updates, but SelectWindow is queued only while the session
+            // The local target always updates, but GetCanvas is queued only while the session
             // is online.
-            if (_bridge.Session != null) { PublishMultiview(_bridge.Session.State); if (_bridge.Session.State.Connection == ConnectionPhase.Online) Execute((ushort)DeviceOperation.SelectWindow, Target().ToString()); }
+            if (_bridge.Session != null) { PublishMultiview(_bridge.Session.State); if (_bridge.Session.State.Connection == ConnectionPhase.Online) Execute((ushort)DeviceOperation.GetCanvas, Target().ToString()); }
         }
         private JsonValue Target()
         {
@@ -553,20 +553,20 @@ namespace IxveVio
         }
         public void TakePreview(ushort previewId)
         {
-            Execute((ushort)DeviceOperation.TransitionPreview, Target().Set("preview_id", JsonValue.From((int)previewId)).ToString());
+            Execute((ushort)DeviceOperation.SelectPreview, Target().Set("preview_id", JsonValue.From((int)previewId)).ToString());
         }
         public void ApplyLayout(ushort layoutId)
         {
-            Execute((ushort)DeviceOperation.ResizeCanvas, Target().Set("layout_id", JsonValue.From((int)layoutId)).ToString());
+            Execute((ushort)DeviceOperation.SelectLayout, Target().Set("layout_id", JsonValue.From((int)layoutId)).ToString());
         }
         public void ClearCanvasWindow() { Execute((ushort)DeviceOperation.ClearWindow, Target().ToString()); }
-        public void AddSourceToPreview(string streamId) { Execute((ushort)DeviceOperation.AddToPreview, JsonValue.Object().Set("stream_id", JsonValue.From(streamId)).ToString()); }
-        public void RemovePreviewEntry(ushort previewId) { Execute((ushort)DeviceOperation.RemoveFromPreview, JsonValue.Object().Set("preview_id", JsonValue.From((int)previewId)).ToString()); }
+        public void AddSourceToPreview(string streamId) { Execute((ushort)DeviceOperation.AddPreview, JsonValue.Object().Set("stream_id", JsonValue.From(streamId)).ToString()); }
+        public void RemovePreviewEntry(ushort previewId) { Execute((ushort)DeviceOperation.RemovePreview, JsonValue.Object().Set("preview_id", JsonValue.From((int)previewId)).ToString()); }
         public void SelectMultiviewRow(ushort kind, ushort slot)
         {
             // The operation is picked before validation so every failure is reported under the
-            // operation the row would have used. A kind outside 1–3 maps to ResizeCanvas.
-            ushort operation = kind == 1 ? (ushort)DeviceOperation.SelectSource : kind == 2 ? (ushort)DeviceOperation.TransitionPreview : (ushort)DeviceOperation.ResizeCanvas;
+            // operation the row would have used. A kind outside 1–3 maps to SelectLayout.
+            ushort operation = kind == 1 ? (ushort)DeviceOperation.SelectSource : kind == 2 ? (ushort)DeviceOperation.SelectPreview : (ushort)DeviceOperation.SelectLayout;
             if (_bridge.Session == null) { ReportOperationFailure(operation, CanonicalError.Offline, "Attach a session first."); return; }
             if (!_bridge.Session.State.Capabilities.Supports("Multiview")) { ReportOperationFailure(operation, CanonicalError.Unsupported, "Multiview is unavailable."); return; }
             if (kind < 1 || kind > 3 || slot < 1 || slot > 10) { ReportOperationFailure(operation, CanonicalError.InvalidParameter, "Choose a loaded list row."); return; }
@@ -576,8 +576,8 @@ namespace IxveVio
             if (index >= rows.ArrayValue.Count) { ReportOperationFailure(operation, CanonicalError.InvalidParameter, "This list row is empty."); return; }
             JsonValue row = rows.ArrayValue[index];
             if (kind == 1) TakeSource(row.Get("id").AsString(""));
-            else if (kind == 2) Execute((ushort)DeviceOperation.TransitionPreview, Target().Set("preview_id", row.Get("id")).Set("stream_id", row.Get("stream_id")).ToString());
-            else Execute((ushort)DeviceOperation.ResizeCanvas, Target().Set("layout_id", row.Get("layout_id")).ToString());
+            else if (kind == 2) Execute((ushort)DeviceOperation.SelectPreview, Target().Set("preview_id", row.Get("id")).Set("stream_id", row.Get("stream_id")).ToString());
+            else Execute((ushort)DeviceOperation.SelectLayout, Target().Set("layout_id", row.Get("layout_id")).ToString());
         }
         private static JsonValue ListRows(CanonicalState state, int kind)
         {
@@ -788,7 +788,7 @@ namespace IxveVio
         }
         public void SetDeviceName(string name)
         {
-            Execute((ushort)DeviceOperation.SetDeviceName, JsonValue.Object().Set("name", JsonValue.From(name)).ToString());
+            Execute((ushort)DeviceOperation.SetHostname, JsonValue.Object().Set("name", JsonValue.From(name)).ToString());
         }
         public void SelectVideoInput(string source)
         {
@@ -796,19 +796,19 @@ namespace IxveVio
         }
         public void SetAudioInput(string source, ushort gainOffset)
         {
-            Execute((ushort)DeviceOperation.SetAudioInput,
+            Execute((ushort)DeviceOperation.SetInputAudio,
                 JsonValue.Object().Set("source", JsonValue.From(source)).Set("gain", JsonValue.From(gainOffset - 40)).ToString());
         }
         public void SetResolution(string interfaceId, string resolution)
         {
-            Execute((ushort)DeviceOperation.SetResolution,
+            Execute((ushort)DeviceOperation.SetOutputResolution,
                 JsonValue.Object().Set("id", JsonValue.From(interfaceId)).Set("resolution", JsonValue.From(resolution)).ToString());
         }
         public void SetOutputGain(ushort gainOffset)
         {
             // The target is fixed at output 1, position 0. The gain uses the same offset of 40 as
             // SetAudioInput.
-            Execute((ushort)DeviceOperation.SetOutputAudio,
+            Execute((ushort)DeviceOperation.SetOutputGain,
                 JsonValue.Object().Set("output_id", JsonValue.From(1)).Set("pos_id", JsonValue.From(0)).Set("gain", JsonValue.From(gainOffset - 40)).ToString());
         }
         public void RefreshQsys()
@@ -818,7 +818,7 @@ namespace IxveVio
 
         public void SetNdiIdentity(ushort hx, string channel, string group, string connection)
         {
-            Execute(hx == 0 ? (ushort)DeviceOperation.SetNetNdiIdentity : (ushort)DeviceOperation.SetHxNdiIdentity,
+            Execute(hx == 0 ? (ushort)DeviceOperation.SetNdiHbConfig : (ushort)DeviceOperation.SetNdiHxConfig,
                 JsonValue.Object().Set("channel_name", JsonValue.From(channel)).
                 Set("group", JsonValue.From(group)).Set("connection", JsonValue.From(connection)).ToString());
         }
@@ -833,25 +833,25 @@ namespace IxveVio
                 if (!double.TryParse(bitrate, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number) ||
                     double.IsNaN(number) || double.IsInfinity(number) || number <= 0)
                 {
-                    ReportOperationFailure((ushort)DeviceOperation.SetAudioCodec, CanonicalError.InvalidParameter, "Audio bitrate must be a positive number, or blank to keep current.");
+                    ReportOperationFailure((ushort)DeviceOperation.SetAudioEncoder, CanonicalError.InvalidParameter, "Audio bitrate must be a positive number, or blank to keep current.");
                     return;
                 }
                 request.Set("bitrate", JsonValue.From(number));
             }
-            Execute((ushort)DeviceOperation.SetAudioCodec, request.ToString());
+            Execute((ushort)DeviceOperation.SetAudioEncoder, request.ToString());
         }
         public void SetSelectedStream(ushort index, ushort enabled)
         {
             string id = GetListField("streams", index, "id");
-            if (id.Length == 0) { ReportOperationFailure((ushort)DeviceOperation.SetStreamEnable, CanonicalError.InvalidParameter, "Select an existing stream first."); return; }
-            Execute((ushort)DeviceOperation.SetStreamEnable, JsonValue.Object().Set("stream_id", JsonValue.From(id)).Set("stream_enable", JsonValue.From(enabled != 0)).ToString());
+            if (id.Length == 0) { ReportOperationFailure((ushort)DeviceOperation.EnableStream, CanonicalError.InvalidParameter, "Select an existing stream first."); return; }
+            Execute((ushort)DeviceOperation.EnableStream, JsonValue.Object().Set("stream_id", JsonValue.From(id)).Set("stream_enable", JsonValue.From(enabled != 0)).ToString());
         }
         public void SetSelectedResolution(string outputInterface, ushort index)
         {
             string id = GetListField("resolutionChoices", index, "id");
             // Falls back to the choice's name when it has no id.
             if (id.Length == 0) id = GetListField("resolutionChoices", index, "name");
-            if (id.Length == 0) { ReportOperationFailure((ushort)DeviceOperation.SetResolution, CanonicalError.InvalidParameter, "Select an existing resolution first."); return; }
+            if (id.Length == 0) { ReportOperationFailure((ushort)DeviceOperation.SetOutputResolution, CanonicalError.InvalidParameter, "Select an existing resolution first."); return; }
             SetResolution(outputInterface, id);
         }
         public void SetNdiQuality(ushort hx, string value)
@@ -860,13 +860,13 @@ namespace IxveVio
             // target_bitrate through the video operation. Without a session, the video operation
             // is used.
             bool n5n6 = _bridge.Session != null && _bridge.Session.State.Adapter == AdapterFamily.N5N6;
-            ushort operation = n5n6 ? (hx == 0 ? (ushort)DeviceOperation.SetNetNdiIdentity : (ushort)DeviceOperation.SetHxNdiIdentity) :
-                (hx == 0 ? (ushort)DeviceOperation.SetNetVideo : (ushort)DeviceOperation.SetHxVideo);
+            ushort operation = n5n6 ? (hx == 0 ? (ushort)DeviceOperation.SetNdiHbConfig : (ushort)DeviceOperation.SetNdiHxConfig) :
+                (hx == 0 ? (ushort)DeviceOperation.SetNdiHbEncoder : (ushort)DeviceOperation.SetNdiHxEncoder);
             SetScalarControl(operation, n5n6 ? "quality" : "target_bitrate", value, false, false);
         }
         public void SetN60VideoField(ushort hx, string field, string value)
         {
-            ushort operation = hx == 0 ? (ushort)DeviceOperation.SetNetVideo : (ushort)DeviceOperation.SetHxVideo;
+            ushort operation = hx == 0 ? (ushort)DeviceOperation.SetNdiHbEncoder : (ushort)DeviceOperation.SetNdiHxEncoder;
             if (!ControlFamily(AdapterFamily.N50N60, operation)) return;
             // color_depth and yuv are allowed on both paths. mode_version and hx_version are
             // allowed only when hx is non-zero. yuv is sent as text, the others as integers.
@@ -877,60 +877,60 @@ namespace IxveVio
         }
         public void SetNetField(string field, string value)
         {
-            if (!ControlFamily(AdapterFamily.N50N60, (ushort)DeviceOperation.SetNetEncode)) return;
+            if (!ControlFamily(AdapterFamily.N50N60, (ushort)DeviceOperation.SetNetEncoder)) return;
             switch (field)
             {
                 case "mode": case "control_rate": case "target_bitrate":
                 case "framerate_mode": case "target_bitrate_custom":
                 case "max_bitrate": case "gop_length": case "framerate_custom":
-                    SetScalarControl((ushort)DeviceOperation.SetNetEncode, field, value, field == "control_rate", false); break;
-                default: ReportOperationFailure((ushort)DeviceOperation.SetNetEncode, CanonicalError.InvalidParameter, "Unsupported Net setting."); break;
+                    SetScalarControl((ushort)DeviceOperation.SetNetEncoder, field, value, field == "control_rate", false); break;
+                default: ReportOperationFailure((ushort)DeviceOperation.SetNetEncoder, CanonicalError.InvalidParameter, "Unsupported Net setting."); break;
             }
         }
         public void SetN60OutputField(string field, string value)
         {
-            if (!ControlFamily(AdapterFamily.N50N60, (ushort)DeviceOperation.SetOutputEnable)) return;
+            if (!ControlFamily(AdapterFamily.N50N60, (ushort)DeviceOperation.SetOutputAudio)) return;
             if (field != "output_framerate" && field != "hdmi_channels" && field != "hdcp" &&
                 field != "out_colorspace" && field != "output_bitdepth_mode")
-            { ReportOperationFailure((ushort)DeviceOperation.SetOutputEnable, CanonicalError.InvalidParameter, "Unsupported N60 output setting."); return; }
-            SetScalarControl((ushort)DeviceOperation.SetOutputEnable, field, value, false, false);
+            { ReportOperationFailure((ushort)DeviceOperation.SetOutputAudio, CanonicalError.InvalidParameter, "Unsupported N60 output setting."); return; }
+            SetScalarControl((ushort)DeviceOperation.SetOutputAudio, field, value, false, false);
         }
         public void SetHdmiMapping(ushort channel1, ushort channel2, ushort channel3, ushort channel4,
                                    ushort channel5, ushort channel6, ushort channel7, ushort channel8)
         {
-            if (!ControlFamily(AdapterFamily.N50N60, (ushort)DeviceOperation.SetOutputEnable)) return;
+            if (!ControlFamily(AdapterFamily.N50N60, (ushort)DeviceOperation.SetOutputAudio)) return;
             ushort[] values = { channel1, channel2, channel3, channel4, channel5, channel6, channel7, channel8 };
             var mapping = JsonValue.Array();
             for (int i = 0; i < values.Length; i++)
                 mapping.ArrayValue.Add(JsonValue.Object().Set("output_channel", JsonValue.From(i + 1)).Set("source_channel", JsonValue.From((int)values[i])));
-            Execute((ushort)DeviceOperation.SetOutputEnable, JsonValue.Object().Set("hdmi_channels_mapping", mapping).ToString());
+            Execute((ushort)DeviceOperation.SetOutputAudio, JsonValue.Object().Set("hdmi_channels_mapping", mapping).ToString());
         }
         public void SetLineMapping(ushort left, ushort right)
         {
-            if (!ControlFamily(AdapterFamily.N50N60, (ushort)DeviceOperation.SetOutputEnable)) return;
+            if (!ControlFamily(AdapterFamily.N50N60, (ushort)DeviceOperation.SetOutputAudio)) return;
             JsonValue existing = _bridge.Session.State.Qsys.Get("outputAudio").Get("line_out_channels_mapping");
             // A full 8-entry mapping must already be loaded, because the request sends the whole
             // array.
             if (existing.Kind != JsonKind.Array || existing.ArrayValue.Count != 8)
-            { ReportOperationFailure((ushort)DeviceOperation.SetOutputEnable, CanonicalError.InvalidParameter, "Refresh output audio before changing Line Out mapping."); return; }
+            { ReportOperationFailure((ushort)DeviceOperation.SetOutputAudio, CanonicalError.InvalidParameter, "Refresh output audio before changing Line Out mapping."); return; }
             // This deep copy keeps the edit from modifying the live state tree. Only entries 0 and
             // 1 (left and right) change; the other six are sent back as they were reported.
             JsonValue mapping = JsonValue.Parse(existing.ToString());
             mapping.ArrayValue[0].Set("source_channel", JsonValue.From((int)left));
             mapping.ArrayValue[1].Set("source_channel", JsonValue.From((int)right));
-            Execute((ushort)DeviceOperation.SetOutputEnable, JsonValue.Object().Set("line_out_channels_mapping", mapping).ToString());
+            Execute((ushort)DeviceOperation.SetOutputAudio, JsonValue.Object().Set("line_out_channels_mapping", mapping).ToString());
         }
         public void SetN6AudioField(string field, string value)
         {
-            if (!ControlFamily(AdapterFamily.N5N6, (ushort)DeviceOperation.SetOutputEnable)) return;
+            if (!ControlFamily(AdapterFamily.N5N6, (ushort)DeviceOperation.SetOutputAudio)) return;
             if (field != "enable" && field != "mute" && field != "samplerate" && field != "channels" && field != "gain")
-            { ReportOperationFailure((ushort)DeviceOperation.SetOutputEnable, CanonicalError.InvalidParameter, "Unsupported N6 audio setting."); return; }
-            SetScalarControl((ushort)DeviceOperation.SetOutputEnable, field, value, false, field == "enable" || field == "mute");
+            { ReportOperationFailure((ushort)DeviceOperation.SetOutputAudio, CanonicalError.InvalidParameter, "Unsupported N6 audio setting."); return; }
+            SetScalarControl((ushort)DeviceOperation.SetOutputAudio, field, value, false, field == "enable" || field == "mute");
         }
         public void SetU4Audio(string outputInterface, ushort enabled)
         {
-            if (!ControlFamily(AdapterFamily.U4, (ushort)DeviceOperation.SetOutputEnable)) return;
-            Execute((ushort)DeviceOperation.SetOutputEnable, JsonValue.Object().Set("id", JsonValue.From(outputInterface)).Set("audio_enable", JsonValue.From(enabled != 0)).ToString());
+            if (!ControlFamily(AdapterFamily.U4, (ushort)DeviceOperation.SetOutputAudio)) return;
+            Execute((ushort)DeviceOperation.SetOutputAudio, JsonValue.Object().Set("id", JsonValue.From(outputInterface)).Set("audio_enable", JsonValue.From(enabled != 0)).ToString());
         }
         public void SetN6VideoEnabled(ushort enabled)
         {
@@ -939,7 +939,7 @@ namespace IxveVio
         }
         public void SetExactOutputGain(string value)
         {
-            SetScalarControl((ushort)DeviceOperation.SetOutputAudio, "gain", value, false, false);
+            SetScalarControl((ushort)DeviceOperation.SetOutputGain, "gain", value, false, false);
         }
         /// <summary>
         /// Family-specific setters report Offline without a session and Unsupported for another
@@ -997,21 +997,21 @@ namespace IxveVio
         }
         public void CubeSetLayout(ushort count)
         {
-            Execute((ushort)DeviceOperation.ResizeCanvas, JsonValue.Object().Set("count", JsonValue.From((int)count)).ToString());
+            Execute((ushort)DeviceOperation.SelectLayout, JsonValue.Object().Set("count", JsonValue.From((int)count)).ToString());
         }
         public void CubeRefreshRecord()
         {
             // Two separate requests are queued, record status first and then storage.
-            Execute((ushort)DeviceOperation.RefreshRecord, "{}");
-            Execute((ushort)DeviceOperation.RefreshStorage, "{}");
+            Execute((ushort)DeviceOperation.GetRecordState, "{}");
+            Execute((ushort)DeviceOperation.GetRecordStorage, "{}");
         }
         public void CubeRecordAll(ushort start)
         {
-            Execute(start != 0 ? (ushort)DeviceOperation.StartAll : (ushort)DeviceOperation.StopAll, "{}");
+            Execute(start != 0 ? (ushort)DeviceOperation.StartRecord : (ushort)DeviceOperation.StopRecord, "{}");
         }
         public void CubeRecordChannel(ushort channel, ushort start)
         {
-            CubeChannelCommand(start != 0 ? DeviceOperation.StartChannel : DeviceOperation.StopChannel, channel, JsonValue.Object());
+            CubeChannelCommand(start != 0 ? DeviceOperation.StartChannelRecord : DeviceOperation.StopChannelRecord, channel, JsonValue.Object());
         }
         public void CubeClearChannel(ushort channel) { CubeChannelCommand(DeviceOperation.ClearWindow, channel, JsonValue.Object()); }
         public void CubeRenameChannel(ushort channel, string name)

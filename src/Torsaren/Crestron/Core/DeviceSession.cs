@@ -119,10 +119,10 @@ namespace Torsaren.Crestron.Core {
     public SessionConfiguration Configuration { get { return _configuration; } }
     /// <summary>
     /// A different configuration is refused with SessionConflict while online or while a request is
-    /// in flight; an equivalent one is accepted at any time. AutoDetect clears the adapter, so the
+    /// in flight; an equivalent one is accepted at any time and changes nothing. Auto clears the adapter, so the
     /// next Connect probes the device family.
     /// </summary>
-    public CanonicalError Configure(SessionConfiguration configuration) { if (configuration == null || string.IsNullOrEmpty(configuration.Endpoint)) return CanonicalError.InvalidParameter; lock (_sync) { if (_configuration != null && !_configuration.EquivalentTo(configuration) && (_state.Connection == ConnectionPhase.Online || _requestActive)) return CanonicalError.SessionConflict; _configuration = configuration; _transport.Configure(configuration.Endpoint, configuration.UseHttps, configuration.AllowSelfSignedCertificate); _adapter = configuration.AdapterOverride == AdapterFamily.AutoDetect ? null : AdapterFactory.Create(configuration.AdapterOverride); return CanonicalError.None; } }
+    public CanonicalError Configure(SessionConfiguration configuration) { if (configuration == null || string.IsNullOrEmpty(configuration.Endpoint)) return CanonicalError.InvalidParameter; lock (_sync) { if (_configuration != null && _configuration.EquivalentTo(configuration)) return CanonicalError.None; if (_configuration != null && (_state.Connection == ConnectionPhase.Online || _requestActive)) return CanonicalError.SessionConflict; _configuration = configuration; _transport.Configure(configuration.Endpoint, configuration.UseHttps, configuration.AllowSelfSignedCertificate); _adapter = configuration.AdapterOverride == AdapterFamily.Auto ? null : AdapterFactory.Create(configuration.AdapterOverride); return CanonicalError.None; } }
     /// <summary>
     /// Does nothing while a request is active or the session is online. Scheduled reconnects also
     /// enter here. With no adapter it probes U4 first, then N50N60, and falls back to N5N6.

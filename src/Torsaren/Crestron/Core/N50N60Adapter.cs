@@ -72,7 +72,7 @@ namespace Torsaren.Crestron.Core
             if (result.Success && operation == DeviceOperation.GetIdentityLinks)
             {
                 JsonValue mac = QsysProjection.IdentityLink(result.Data).Get("mac");
-                if (mac.Kind != JsonKind.String || string.IsNullOrEmpty(mac.AsString()))
+                if (mac.Kind != JsonKind.String || string.IsNullOrEmpty(mac.AsString(null)))
                     return Failure(CanonicalError.ParseError, "Identity link response is missing a MAC address.");
             }
             return result;
@@ -99,12 +99,12 @@ namespace Torsaren.Crestron.Core
 
         public override ApiRequest Build(DeviceOperation op, JsonValue a, AuthContext auth)
         {
-            // This relies on enum order. Every operation declared at or after GetIdentityLinks is
+            // This relies on enum order. Every operation declared at or after GetEncodingMode is
             // built by QsysOperations, so such members never reach the branches below.
-            if (op >= DeviceOperation.GetIdentityLinks) return QsysOperations.Build(Family, op, a, auth, LastState);
+            if (op >= DeviceOperation.GetEncodingMode) return QsysOperations.Build(Family, op, a, auth, LastState);
             // Login carries no auth. The interface language is sent in an "App" header as a small
             // JSON object and defaults to "en".
-            if (op == DeviceOperation.Login)
+            if (op == DeviceOperation.Authenticate)
             {
                 JsonValue login = JsonValue.Object().Set("username", Arg(a, "username")).Set("password", Arg(a, "password"));
                 ApiRequest r = Post("/api/systemctrl/users/login", login, null, null);
@@ -182,7 +182,7 @@ namespace Torsaren.Crestron.Core
         {
             if (status < 200 || status >= 300) return Failure(CanonicalError.ApiError, "HTTP " + status);
             if (root.Kind == JsonKind.String) return Success(root);
-            string result = root.Get("result").AsString();
+            string result = root.Get("result").AsString(null);
             if (!string.Equals(result, "ok", System.StringComparison.OrdinalIgnoreCase))
                 return Failure(string.Equals(result, "auth-failed", System.StringComparison.OrdinalIgnoreCase)
                     ? CanonicalError.AuthFailed : CanonicalError.ApiError, root.Get("msg").AsString("Device rejected request."));
@@ -194,7 +194,7 @@ namespace Torsaren.Crestron.Core
         /// </summary>
         protected override void ParseAuthentication(JsonValue data, AuthContext auth, AdapterResult result)
         {
-            string token = data.Get("token").AsString();
+            string token = data.Get("token").AsString(null);
             if (string.IsNullOrEmpty(token)) { result.Success = false; result.Error = CanonicalError.ParseError;
                 result.Message = "Login response did not include a token."; return; }
             auth.Token = token;

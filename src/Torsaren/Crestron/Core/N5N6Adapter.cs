@@ -47,11 +47,11 @@ namespace Torsaren.Crestron.Core
 
         public override ApiRequest Build(DeviceOperation op, JsonValue a, AuthContext auth)
         {
-            // The same enum-order rule as N50/N60 applies: everything from GetIdentityLinks onward
+            // The same enum-order rule as N50/N60 applies: everything from GetEncodingMode onward
             // is built by QsysOperations.
-            if (op >= DeviceOperation.GetIdentityLinks) return QsysOperations.Build(Family, op, a, auth, LastState);
+            if (op >= DeviceOperation.GetEncodingMode) return QsysOperations.Build(Family, op, a, auth, LastState);
             // Login sends the user name under "user" rather than "username", with no auth.
-            if (op == DeviceOperation.Login)
+            if (op == DeviceOperation.Authenticate)
                 return Post("/api/user/authorize.json", JsonValue.Object().Set("user", Arg(a, "username")).Set("password", Arg(a, "password")), null, null);
             if (op == DeviceOperation.GetDeviceInfo) return Get("/api/sys/system_info.json", auth, "Cookie");
             if (op == DeviceOperation.GetFirmware) return Get("/api/firmware/get.json", auth, "Cookie");
@@ -125,7 +125,7 @@ namespace Torsaren.Crestron.Core
         protected override AdapterResult ParseEnvelope(JsonValue root, int status)
         {
             if (status < 200 || status >= 300) return Failure(CanonicalError.ApiError, "HTTP " + status);
-            string result = root.Get("result").AsString();
+            string result = root.Get("result").AsString(null);
             if (!string.Equals(result, "ok", System.StringComparison.OrdinalIgnoreCase))
                 return Failure(string.Equals(result, "auth-failed", System.StringComparison.OrdinalIgnoreCase)
                     ? CanonicalError.AuthFailed : CanonicalError.ApiError, root.Get("msg").AsString("Device rejected request."));
@@ -137,7 +137,7 @@ namespace Torsaren.Crestron.Core
         /// </summary>
         protected override void ParseAuthentication(JsonValue data, AuthContext auth, AdapterResult result)
         {
-            string token = data.Get("token").AsString();
+            string token = data.Get("token").AsString(null);
             if (string.IsNullOrEmpty(token)) { result.Success = false; result.Error = CanonicalError.ParseError;
                 result.Message = "Login response did not include a token."; return; }
             auth.Token = token;

@@ -34,9 +34,9 @@ namespace Torsaren.Crestron.Core
             // cover operations handed on to QsysOperations.
             ValidateU4Command(op, args);
             // This depends on the enum's order. Every operation declared at or after
-            // GetAuthenticationPolicy is routed here and never reaches the branches below, so
+            // GetEncodingMode is routed here and never reaches the branches below, so
             // reordering the enum changes where requests go.
-            if (op >= DeviceOperation.GetAuthenticationPolicy) return QsysOperations.Build(Family, op, args, auth, LastState);
+            if (op >= DeviceOperation.GetEncodingMode) return QsysOperations.Build(Family, op, args, auth, LastState);
             // Login carries no auth header because no token exists yet.
             if (op == DeviceOperation.Authenticate) return Post("/api/v1/auth/login", JsonValue.Object().Set("username", Arg(args, "username")).Set("password", Arg(args, "password")), null, null);
             if (op == DeviceOperation.GetDeviceInfo) return Get("/api/v1/system/get-system-info?version=true&cpu=true&memory=true&disk=true&uptime=true&temperature=true", auth, "Authorization");
@@ -95,9 +95,9 @@ namespace Torsaren.Crestron.Core
             if (c.Kind != JsonKind.Number || c.NumberValue != Math.Truncate(c.NumberValue)) return Failure(CanonicalError.ParseError, "Missing or invalid U4 business code.");
             int code = c.AsInt(-1);
             // A top-level 0 can be overridden by data.err_code. For example, err_code 4011 becomes
-            // Permission.
+            // CommandRejected.
             if (code == 0 && root.Path("data", "err_code").Kind == JsonKind.Number) code = root.Path("data", "err_code").AsInt(0);
-            // A 0 code with data.result "error" becomes -1 and is reported as DeviceError.
+            // A 0 code with data.result "error" becomes -1 and is reported as ApiError.
             if (code == 0 && root.Path("data", "result").AsString("") == "error") code = -1;
             switch (code)
             {
@@ -107,12 +107,12 @@ namespace Torsaren.Crestron.Core
                 // 4011 means the chosen interface does not own 4K output, so it gets a fixed
                 // message instead of the device's text.
                 case 403: case 4011:
-                    AdapterResult f = Failure(CanonicalError.Permission, code == 4011 ? "Selected interface does not own 4K output (4011)." : "U4 business code " + code + ": " + root.Get("msg").AsString("Device error"));
+                    AdapterResult f = Failure(CanonicalError.CommandRejected, code == 4011 ? "Selected interface does not own 4K output (4011)." : "U4 business code " + code + ": " + root.Get("msg").AsString("Device error"));
                     f.DeviceCode = code.ToString(CultureInfo.InvariantCulture);
                     return f;
-                case 429: AdapterResult rr = Failure(CanonicalError.Busy, "U4 business code 429: " + root.Get("msg").AsString("Device error")); rr.DeviceCode = code.ToString(CultureInfo.InvariantCulture); return rr;
-                case 400: AdapterResult bad = Failure(CanonicalError.Validation, "U4 business code 400: " + root.Get("msg").AsString("Device error")); bad.DeviceCode = code.ToString(CultureInfo.InvariantCulture); return bad;
-                default: AdapterResult dev = Failure(CanonicalError.DeviceError, "U4 business code " + code + ": " + root.Get("msg").AsString("Device error")); dev.DeviceCode = code.ToString(CultureInfo.InvariantCulture); return dev;
+                case 429: AdapterResult rr = Failure(CanonicalError.DeviceBusy, "U4 business code 429: " + root.Get("msg").AsString("Device error")); rr.DeviceCode = code.ToString(CultureInfo.InvariantCulture); return rr;
+                case 400: AdapterResult bad = Failure(CanonicalError.InvalidParameter, "U4 business code 400: " + root.Get("msg").AsString("Device error")); bad.DeviceCode = code.ToString(CultureInfo.InvariantCulture); return bad;
+                default: AdapterResult dev = Failure(CanonicalError.ApiError, "U4 business code " + code + ": " + root.Get("msg").AsString("Device error")); dev.DeviceCode = code.ToString(CultureInfo.InvariantCulture); return dev;
             }
         }
 
