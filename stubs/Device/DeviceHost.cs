@@ -18,6 +18,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace DeviceStandIn
 {
@@ -143,6 +144,12 @@ namespace DeviceStandIn
                     return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
                 }
             }
+        }
+
+        /// <summary>Blocks until Ctrl+C or SIGTERM stops the host.</summary>
+        public void WaitForShutdown()
+        {
+            _app.WaitForShutdownAsync().GetAwaiter().GetResult();
         }
 
         public void Dispose()

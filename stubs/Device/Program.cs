@@ -2,7 +2,6 @@
 // device family over HTTP/JSON (or HTTPS with a self-signed certificate), keeps the device state
 // in memory, seeded from a JSON state file, and prints one line per request. It is not a device.
 using System;
-using System.Threading;
 
 namespace DeviceStandIn
 {
@@ -35,10 +34,7 @@ namespace DeviceStandIn
             using (DeviceHost host = DeviceHost.Start(family, port, https, stateFile))
             {
                 Console.WriteLine(family + " stand-in listening on " + host.Url);
-                ManualResetEventSlim stop = new ManualResetEventSlim();
-                Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e) { e.Cancel = true; stop.Set(); };
-                AppDomain.CurrentDomain.ProcessExit += delegate { stop.Set(); };
-                stop.Wait();
+                host.WaitForShutdown();
             }
             return 0;
         }
