@@ -119,49 +119,54 @@ namespace SimplHost
             return bridge;
         }
 
-        /// <summary>Splits on spaces; a double-quoted word may hold spaces, and "" is empty.</summary>
+        /// <summary>
+        /// Splits on spaces. A word that starts with a double quote runs to the closing quote and
+        /// may hold spaces; inside it "" stands for one quote, so "" alone is an empty string. A
+        /// quote inside an unquoted word (such as {"id":1}) is kept as it is.
+        /// </summary>
         private static List<string> Split(string line)
         {
             List<string> words = new List<string>();
-            StringBuilder word = null;
-            bool quoted = false;
-            foreach (char c in line)
+            int i = 0;
+            while (i < line.Length)
             {
-                if (quoted)
+                if (line[i] == ' ' || line[i] == '\t')
                 {
-                    if (c == '"')
+                    i++;
+                    continue;
+                }
+                StringBuilder word = new StringBuilder();
+                if (line[i] != '"')
+                {
+                    while (i < line.Length && line[i] != ' ' && line[i] != '\t')
                     {
-                        quoted = false;
+                        word.Append(line[i++]);
+                    }
+                    words.Add(word.ToString());
+                    continue;
+                }
+                i++;
+                while (true)
+                {
+                    if (i >= line.Length)
+                    {
+                        throw new ArgumentException("unclosed quote");
+                    }
+                    if (line[i] == '"' && i + 1 < line.Length && line[i + 1] == '"')
+                    {
+                        word.Append('"');
+                        i += 2;
+                    }
+                    else if (line[i] == '"')
+                    {
+                        i++;
+                        break;
                     }
                     else
                     {
-                        word.Append(c);
+                        word.Append(line[i++]);
                     }
                 }
-                else if (c == '"')
-                {
-                    quoted = true;
-                    word = word ?? new StringBuilder();
-                }
-                else if (c == ' ' || c == '\t')
-                {
-                    if (word != null)
-                    {
-                        words.Add(word.ToString());
-                        word = null;
-                    }
-                }
-                else
-                {
-                    word = (word ?? new StringBuilder()).Append(c);
-                }
-            }
-            if (quoted)
-            {
-                throw new ArgumentException("unclosed quote");
-            }
-            if (word != null)
-            {
                 words.Add(word.ToString());
             }
             return words;
