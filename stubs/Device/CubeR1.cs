@@ -47,16 +47,10 @@ namespace DeviceStandIn
             {
                 return false;
             }
-            if (app == null || !IsToken(Text(app["token"])))
+            JsonObject session = app == null ? null : Session(Text(app["token"]));
+            if (session != null && Text(session["username"]) == Text(app["username"]))
             {
-                return false;
-            }
-            foreach (JsonNode session in Sessions())
-            {
-                if (Text(session["token"]) == Text(app["token"]) && Text(session["username"]) == Text(app["username"]))
-                {
-                    return true;
-                }
+                return true;
             }
             return false;
         }
@@ -73,8 +67,7 @@ namespace DeviceStandIn
             {
                 return Refused();
             }
-            string token = NewToken();
-            Sessions().Add(new JsonObject { ["token"] = token, ["username"] = user });
+            string token = NewToken(new JsonObject { ["username"] = user });
             return Ok(new JsonObject { ["token"] = token, ["username"] = user });
         }
 
@@ -264,15 +257,6 @@ namespace DeviceStandIn
         private JsonArray Channels()
         {
             return State["channels"].AsArray();
-        }
-
-        private JsonArray Sessions()
-        {
-            if (!(State["sessions"] is JsonArray))
-            {
-                State["sessions"] = new JsonArray();
-            }
-            return State["sessions"].AsArray();
         }
 
         private static Reply Ok(JsonNode data)

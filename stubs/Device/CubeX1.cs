@@ -51,19 +51,7 @@ namespace DeviceStandIn
             {
                 return false;
             }
-            string token = header.Substring("Bearer ".Length);
-            if (!IsToken(token))
-            {
-                return false;
-            }
-            foreach (JsonNode open in Sessions())
-            {
-                if ((string)open == token)
-                {
-                    return true;
-                }
-            }
-            return false;
+            return IsToken(header.Substring("Bearer ".Length));
         }
 
         /// <summary>A missing or wrong token, or one whose session the state no longer holds, gets code 10005.</summary>
@@ -84,7 +72,6 @@ namespace DeviceStandIn
                 return Fail("10002", 401);
             }
             string token = NewToken();
-            Sessions().Add(token);
             return Reply.Json(new JsonObject { ["access_token"] = token });
         }
 
@@ -297,15 +284,6 @@ namespace DeviceStandIn
         private JsonArray Panels()
         {
             return State["panels"].AsArray();
-        }
-
-        private JsonArray Sessions()
-        {
-            if (!(State["sessions"] is JsonArray))
-            {
-                State["sessions"] = new JsonArray();
-            }
-            return State["sessions"].AsArray();
         }
 
         private JsonNode FindPanel(int id)

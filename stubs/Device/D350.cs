@@ -45,19 +45,7 @@ namespace DeviceStandIn
             {
                 return false;
             }
-            string token = app == null ? null : Text(app["token"]);
-            if (!IsToken(token))
-            {
-                return false;
-            }
-            foreach (JsonNode session in Sessions())
-            {
-                if (Text(session) == token)
-                {
-                    return true;
-                }
-            }
-            return false;
+            return app != null && IsToken(Text(app["token"]));
         }
 
         protected override Reply AuthFailure()
@@ -72,7 +60,6 @@ namespace DeviceStandIn
                 return AuthFailure();
             }
             string token = NewToken();
-            Sessions().Add(token);
             return Ok(new JsonObject { ["token"] = token });
         }
 
@@ -259,15 +246,6 @@ namespace DeviceStandIn
             return State["preview"].AsArray();
         }
 
-        private JsonArray Sessions()
-        {
-            if (!(State["sessions"] is JsonArray))
-            {
-                State["sessions"] = new JsonArray();
-            }
-            return State["sessions"].AsArray();
-        }
-
         /// <summary>The first row whose key has the same id as id (1 and "1" are the same), or null.</summary>
         private static JsonNode Find(JsonArray rows, string key, JsonNode id)
         {
@@ -284,17 +262,6 @@ namespace DeviceStandIn
                 }
             }
             return null;
-        }
-
-        /// <summary>A string as it is, a number in its JSON form, anything else empty.</summary>
-        private static string Id(JsonNode node)
-        {
-            if (node == null)
-            {
-                return string.Empty;
-            }
-            JsonValueKind kind = node.GetValueKind();
-            return kind == JsonValueKind.String ? node.GetValue<string>() : kind == JsonValueKind.Number ? node.ToJsonString() : string.Empty;
         }
 
         private static Reply Ok(JsonNode data)

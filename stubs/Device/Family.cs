@@ -77,7 +77,6 @@ namespace DeviceStandIn
     {
         private readonly Dictionary<string, Route> _routes = new Dictionary<string, Route>(StringComparer.Ordinal);
         private readonly Dictionary<string, Func<WebSocket, CancellationToken, Task>> _sockets = new Dictionary<string, Func<WebSocket, CancellationToken, Task>>(StringComparer.Ordinal);
-        private readonly HashSet<string> _tokens = new HashSet<string>(StringComparer.Ordinal);
 
         protected Family(JsonObject state)
         {
@@ -164,16 +163,55 @@ namespace DeviceStandIn
             return new JsonNode[] { State["user"] };
         }
 
-        protected string NewToken()
+        /// <summary>
+        /// Opens a session: State.sessions holds one object per token handed out (with whatever
+        /// else the family keeps there), so clearing it ends every session.
+        /// </summary>
+        protected string NewToken(JsonObject session = null)
         {
             string token = Guid.NewGuid().ToString("N");
-            _tokens.Add(token);
+            session = session ?? new JsonObject();
+            session["token"] = token;
+            Sessions().Add(session);
             return token;
+        }
+
+        /// <summary>The open session of a token, or null.</summary>
+        protected JsonObject Session(string token)
+        {
+            foreach (JsonNode session in Sessions())
+            {
+                if (token != null && session is JsonObject && (string)session["token"] == token)
+                {
+                    return (JsonObject)session;
+                }
+            }
+            return null;
         }
 
         protected bool IsToken(string token)
         {
-            return token != null && _tokens.Contains(token);
+            return Session(token) != null;
+        }
+
+        protected JsonArray Sessions()
+        {
+            if (!(State["sessions"] is JsonArray))
+            {
+                State["sessions"] = new JsonArray();
+            }
+            return State["sessions"].AsArray();
+        }
+
+        /// <summary>A string as it is, a number in its JSON form, anything else empty.</summary>
+        protected static string Id(JsonNode node)
+        {
+            if (node == null)
+            {
+                return string.Empty;
+            }
+            JsonValueKind kind = node.GetValueKind();
+            return kind == JsonValueKind.String ? node.GetValue<string>() : kind == JsonValueKind.Number ? node.ToJsonString() : string.Empty;
         }
 
         /// <summary>Copies every member of source into target (a shallow merge).</summary>

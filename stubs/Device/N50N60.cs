@@ -18,7 +18,7 @@ namespace DeviceStandIn
     /// State.sessions, so a test can end every session by clearing it. The codec WebSocket pushes
     /// the encoders' runtime every 2 s while the device encodes.
     /// </summary>
-    public sealed class N50N60Device : Family
+    public sealed class N50N60Device : EncoderDecoderFamily
     {
         public N50N60Device(JsonObject state) : base(state)
         {
@@ -89,19 +89,7 @@ namespace DeviceStandIn
 
         protected override bool Authorized(Request request)
         {
-            string token = request.Header("Authorization");
-            if (!IsToken(token))
-            {
-                return false;
-            }
-            foreach (JsonNode session in List("sessions"))
-            {
-                if (Text(session) == token)
-                {
-                    return true;
-                }
-            }
-            return false;
+            return IsToken(request.Header("Authorization"));
         }
 
         protected override Reply AuthFailure()
@@ -117,7 +105,6 @@ namespace DeviceStandIn
                 return AuthFailure();
             }
             string token = NewToken();
-            List("sessions").Add(token);
             return Ok(new JsonObject { ["token"] = token });
         }
 
@@ -480,17 +467,6 @@ namespace DeviceStandIn
             };
         }
 
-        private JsonArray List(string name)
-        {
-            JsonArray array = State[name] as JsonArray;
-            if (array == null)
-            {
-                array = new JsonArray();
-                State[name] = array;
-            }
-            return array;
-        }
-
         private static int NextId(JsonArray list)
         {
             int next = 1;
@@ -499,61 +475,6 @@ namespace DeviceStandIn
                 next = Math.Max(next, (int)Number(item["id"], 0) + 1);
             }
             return next;
-        }
-
-        /// <summary>The object in a list whose key (by default "id") reads as the text given.</summary>
-        private static JsonObject Find(JsonArray list, string value, string key = "id")
-        {
-            foreach (JsonNode item in list)
-            {
-                if (item is JsonObject && value != null && Text(item[key]) == value)
-                {
-                    return (JsonObject)item;
-                }
-            }
-            return null;
-        }
-
-        private static Reply Ok(JsonNode data)
-        {
-            JsonObject reply = new JsonObject { ["result"] = "ok", ["msg"] = "success" };
-            if (data != null)
-            {
-                reply["data"] = data;
-            }
-            return Reply.Json(reply);
-        }
-
-        private static Reply Error(string message)
-        {
-            return Reply.Json(new JsonObject { ["result"] = "error", ["msg"] = message });
-        }
-
-        /// <summary>A string as it is, any other value as its JSON text; null when missing.</summary>
-        private static string Text(JsonNode node)
-        {
-            if (node == null)
-            {
-                return null;
-            }
-            return node.GetValueKind() == JsonValueKind.String ? node.GetValue<string>() : node.ToJsonString();
-        }
-
-        private static double Number(JsonNode node, double fallback)
-        {
-            double value;
-            string text = Text(node);
-            return text != null && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : fallback;
-        }
-
-        private static bool Flag(JsonNode node, bool fallback)
-        {
-            string text = Text(node);
-            if (text == null)
-            {
-                return fallback;
-            }
-            return text == "true" || (text != "false" && Number(node, 0) != 0);
         }
     }
 }

@@ -13,7 +13,7 @@ namespace DeviceStandIn
     /// hands out a token that later requests carry as "Cookie: token=..."; the tokens live in
     /// State.sessions, and clearing it ends every session as a restart of the device would.
     /// </summary>
-    public sealed class N5N6Device : Family
+    public sealed class N5N6Device : EncoderDecoderFamily
     {
         public N5N6Device(JsonObject state) : base(state)
         {
@@ -70,19 +70,7 @@ namespace DeviceStandIn
                 if (pair.StartsWith("token=", StringComparison.Ordinal))
                 {
                     string token = pair.Substring("token=".Length);
-                    return IsToken(token) && HasSession(token);
-                }
-            }
-            return false;
-        }
-
-        private bool HasSession(string token)
-        {
-            foreach (JsonNode session in List("sessions"))
-            {
-                if (Text(session) == token)
-                {
-                    return true;
+                    return IsToken(token);
                 }
             }
             return false;
@@ -101,7 +89,6 @@ namespace DeviceStandIn
                 return AuthFailure();
             }
             string token = NewToken();
-            List("sessions").Add(token);
             return Ok(new JsonObject { ["token"] = token });
         }
 
@@ -491,72 +478,6 @@ namespace DeviceStandIn
                 }
             }
             return Ok(Clone(tally));
-        }
-
-        private JsonArray List(string name)
-        {
-            JsonArray array = State[name] as JsonArray;
-            if (array == null)
-            {
-                array = new JsonArray();
-                State[name] = array;
-            }
-            return array;
-        }
-
-        /// <summary>The object in a list whose key (by default "id") reads as the text given.</summary>
-        private static JsonObject Find(JsonArray list, string value, string key = "id")
-        {
-            foreach (JsonNode item in list)
-            {
-                if (item is JsonObject && value != null && Text(item[key]) == value)
-                {
-                    return (JsonObject)item;
-                }
-            }
-            return null;
-        }
-
-        private static Reply Ok(JsonNode data)
-        {
-            JsonObject reply = new JsonObject { ["result"] = "ok", ["msg"] = "success" };
-            if (data != null)
-            {
-                reply["data"] = data;
-            }
-            return Reply.Json(reply);
-        }
-
-        private static Reply Error(string message)
-        {
-            return Reply.Json(new JsonObject { ["result"] = "error", ["msg"] = message });
-        }
-
-        /// <summary>A string as it is, any other value as its JSON text; null when missing.</summary>
-        private static string Text(JsonNode node)
-        {
-            if (node == null)
-            {
-                return null;
-            }
-            return node.GetValueKind() == JsonValueKind.String ? node.GetValue<string>() : node.ToJsonString();
-        }
-
-        private static double Number(JsonNode node, double fallback)
-        {
-            double value;
-            string text = Text(node);
-            return text != null && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : fallback;
-        }
-
-        private static bool Flag(JsonNode node, bool fallback)
-        {
-            string text = Text(node);
-            if (text == null)
-            {
-                return fallback;
-            }
-            return text == "true" || (text != "false" && Number(node, 0) != 0);
         }
     }
 }

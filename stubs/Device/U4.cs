@@ -63,19 +63,8 @@ namespace DeviceStandIn
             {
                 return true;
             }
-            string token = request.Header("Authorization");
-            if (!IsToken(token))
-            {
-                return false;
-            }
-            foreach (JsonNode session in Sessions())
-            {
-                if (Text(session["token"]) == token && Number(session["expires_at"]) > Now())
-                {
-                    return true;
-                }
-            }
-            return false;
+            JsonObject session = Session(request.Header("Authorization"));
+            return session != null && Number(session["expires_at"]) > Now();
         }
 
         protected override Reply AuthFailure()
@@ -96,10 +85,9 @@ namespace DeviceStandIn
             {
                 return Refused(401, "wrong user name or password");
             }
-            string token = NewToken();
             double lifetime = State["token_seconds"] == null ? 3600 : Number(State["token_seconds"]);
             long expiresAt = Now() + (long)lifetime;
-            Sessions().Add(new JsonObject { ["token"] = token, ["expires_at"] = expiresAt });
+            string token = NewToken(new JsonObject { ["expires_at"] = expiresAt });
             return Ok(new JsonObject { ["token"] = token, ["expires_at"] = expiresAt });
         }
 
@@ -370,15 +358,6 @@ namespace DeviceStandIn
             return null;
         }
 
-        private JsonArray Sessions()
-        {
-            if (!(State["sessions"] is JsonArray))
-            {
-                State["sessions"] = new JsonArray();
-            }
-            return State["sessions"].AsArray();
-        }
-
         private bool AuthEnabled()
         {
             return State["auth_enabled"] == null || IsTrue(State["auth_enabled"]);
@@ -410,17 +389,6 @@ namespace DeviceStandIn
                 }
             }
             return null;
-        }
-
-        /// <summary>A string as it is, a number in its JSON form, anything else empty.</summary>
-        private static string Id(JsonNode node)
-        {
-            if (node == null)
-            {
-                return string.Empty;
-            }
-            JsonValueKind kind = node.GetValueKind();
-            return kind == JsonValueKind.String ? node.GetValue<string>() : kind == JsonValueKind.Number ? node.ToJsonString() : string.Empty;
         }
 
         private static Reply Ok(JsonNode data)

@@ -1,0 +1,82 @@
+// Stand-in for the N50N60 and N5N6 device families: the reply envelope and the value helpers
+// that both share. It is not a device.
+using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace DeviceStandIn
+{
+    /// <summary>Replies {"result":"ok","msg":...,"data":...}; failures {"result":"error","msg":...}.</summary>
+    public abstract class EncoderDecoderFamily : Family
+    {
+        protected EncoderDecoderFamily(JsonObject state) : base(state)
+        {
+        }
+
+        protected JsonArray List(string name)
+        {
+            JsonArray array = State[name] as JsonArray;
+            if (array == null)
+            {
+                array = new JsonArray();
+                State[name] = array;
+            }
+            return array;
+        }
+
+        /// <summary>The object in a list whose key (by default "id") reads as the text given.</summary>
+        protected static JsonObject Find(JsonArray list, string value, string key = "id")
+        {
+            foreach (JsonNode item in list)
+            {
+                if (item is JsonObject && value != null && Text(item[key]) == value)
+                {
+                    return (JsonObject)item;
+                }
+            }
+            return null;
+        }
+
+        protected static Reply Ok(JsonNode data)
+        {
+            JsonObject reply = new JsonObject { ["result"] = "ok", ["msg"] = "success" };
+            if (data != null)
+            {
+                reply["data"] = data;
+            }
+            return Reply.Json(reply);
+        }
+
+        protected static Reply Error(string message)
+        {
+            return Reply.Json(new JsonObject { ["result"] = "error", ["msg"] = message });
+        }
+
+        /// <summary>A string as it is, any other value as its JSON text; null when missing.</summary>
+        protected static string Text(JsonNode node)
+        {
+            if (node == null)
+            {
+                return null;
+            }
+            return node.GetValueKind() == JsonValueKind.String ? node.GetValue<string>() : node.ToJsonString();
+        }
+
+        protected static double Number(JsonNode node, double fallback)
+        {
+            double value;
+            string text = Text(node);
+            return text != null && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : fallback;
+        }
+
+        protected static bool Flag(JsonNode node, bool fallback)
+        {
+            string text = Text(node);
+            if (text == null)
+            {
+                return fallback;
+            }
+            return text == "true" || (text != "false" && Number(node, 0) != 0);
+        }
+    }
+}
