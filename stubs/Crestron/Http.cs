@@ -94,8 +94,8 @@ namespace Crestron.SimplSharp.Net.Http
     }
 
     /// <summary>
-    /// Sends one request at a time per call on a pool thread and reports the outcome once. Shared
-    /// by the HTTP and HTTPS clients.
+    /// Sends each request on a pool thread and reports its outcome once. Shared by the HTTP and
+    /// HTTPS clients.
     /// </summary>
     internal sealed class Dispatcher : IDisposable
     {
