@@ -38,15 +38,7 @@ namespace DeviceStandIn
 
         protected override bool Authorized(Request request)
         {
-            JsonObject app;
-            try
-            {
-                app = JsonNode.Parse(request.Header("app") ?? string.Empty) as JsonObject;
-            }
-            catch (JsonException)
-            {
-                return false;
-            }
+            JsonObject app = request.HeaderObject("app");
             JsonObject session = app == null ? null : Session(Text(app["token"]));
             if (session != null && Text(session["username"]) == Text(app["username"]))
             {

@@ -36,15 +36,7 @@ namespace DeviceStandIn
 
         protected override bool Authorized(Request request)
         {
-            JsonObject app;
-            try
-            {
-                app = JsonNode.Parse(request.Header("app") ?? string.Empty) as JsonObject;
-            }
-            catch (JsonException)
-            {
-                return false;
-            }
+            JsonObject app = request.HeaderObject("app");
             return app != null && IsToken(Text(app["token"]));
         }
 

@@ -50,6 +50,19 @@ namespace DeviceStandIn
         {
             return _headers.ContainsKey(name) ? _headers[name].ToString() : null;
         }
+
+        /// <summary>A header that holds a JSON object, or null when it is missing or not one.</summary>
+        public JsonObject HeaderObject(string name)
+        {
+            try
+            {
+                return JsonNode.Parse(Header(name) ?? string.Empty) as JsonObject;
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
     }
 
     public sealed class Reply
