@@ -115,6 +115,9 @@ namespace IxveVio.Tests
                 Assert.Equal("TallyCallback 0|1", h.Last("TallyCallback "));
                 Assert.Equal("false", At(h, s => s["tally"]["program"]));
 
+                Assert.Equal("OperationCallback 18|1|0|", h.Operation(18, () => h.Bridge.Execute(18, "{\"id\":6,\"name\":\"Podium\",\"stream_id\":\"ndi-cam2\"}")));
+                Assert.Equal("\"Podium\"", At(h, s => s["presets"][4]["name"]));
+
                 Assert.StartsWith("OperationCallback 99|0|1401|", h.Operation(99, () => h.Bridge.Execute(99, "{}")));
                 Assert.StartsWith("OperationCallback 39|0|1201|", h.Operation(39, () => h.Bridge.Execute(39, "[1]")));
                 Assert.StartsWith("OperationCallback 39|0|1201|", h.Operation(39, () => h.Bridge.Execute(39, "{\"program\":")));

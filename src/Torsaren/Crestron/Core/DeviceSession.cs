@@ -345,6 +345,8 @@ namespace Torsaren.Crestron.Core {
       if(source.Operation==DeviceOperation.SetOutput&&_state.Capabilities.Supports("SingleWindowDock")){var expected=JsonValue.Object().Set("id",source.Arguments.Get("id"));foreach(var key in new[]{"resolution","audio_enable","color_sampling"})if(source.Arguments.Get(key).Kind!=JsonKind.Null)expected.Set(key,source.Arguments.Get(key));if(expected.Get("resolution").AsString("").Equals("auto",StringComparison.OrdinalIgnoreCase))expected.Set("resolution",JsonValue.From("auto"));return expected.ObjectValue.Count>1 && QsysOperations.Contains(readback,expected);}
       // Verified when the id no longer appears in the preset list in state.
       if(source.Operation==DeviceOperation.DeletePreset){int id=source.Arguments.Get("id").AsInt(-1);if(id<0)return false;for(int i=0;i<_state.Presets.Count;i++)if(_state.Presets[i].Id==id)return false;return true;}
+      // A preset list wrapped in "position" is compared as the list itself.
+      if(source.Operation==DeviceOperation.SavePreset&&readback.Get("position").Kind==JsonKind.Array)return ContainsExpected(readback.Get("position"),source.Arguments);
       return ContainsExpected(readback,source.Arguments); }
     static bool ContainsExpected(JsonValue actual, JsonValue expected) {
       if(actual==null||expected==null)return false;
