@@ -1,5 +1,6 @@
 // Stand-in for the N50N60 and N5N6 device families: the reply envelope and the value helpers
 // that both share. It is not a device.
+using System;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -77,6 +78,35 @@ namespace DeviceStandIn
                 return fallback;
             }
             return text == "true" || (text != "false" && Number(node, 0) != 0);
+        }
+
+        /// <summary>Merges the body into, or removes, the entry of the list with the body's "id".</summary>
+        protected static Reply Change(JsonArray list, JsonObject body, bool remove)
+        {
+            JsonObject entry = Find(list, Text(body["id"]));
+            if (entry == null)
+            {
+                return Error("No entry with id " + Text(body["id"]) + ".");
+            }
+            if (remove)
+            {
+                list.Remove(entry);
+            }
+            else
+            {
+                Merge(entry, body);
+            }
+            return Ok(null);
+        }
+
+        protected static int NextId(JsonArray list)
+        {
+            int next = 1;
+            foreach (JsonNode item in list)
+            {
+                next = Math.Max(next, (int)Number(item["id"], 0) + 1);
+            }
+            return next;
         }
     }
 }

@@ -237,25 +237,6 @@ namespace DeviceStandIn
             return Ok(null);
         }
 
-        /// <summary>Merges the body into, or removes, the entry of the list with the body's "id".</summary>
-        private static Reply Change(JsonArray list, JsonObject body, bool remove)
-        {
-            JsonObject entry = Find(list, Text(body["id"]));
-            if (entry == null)
-            {
-                return Error("No entry with id " + Text(body["id"]) + ".");
-            }
-            if (remove)
-            {
-                list.Remove(entry);
-            }
-            else
-            {
-                Merge(entry, body);
-            }
-            return Ok(null);
-        }
-
         private Reply PtzControl(Request request)
         {
             JsonObject ptz = (JsonObject)State["ptz"];
@@ -465,16 +446,6 @@ namespace DeviceStandIn
                 ["samplerate"] = Clone(encoder["samplerate"]), ["channels"] = Clone(encoder["channels"]),
                 ["bitrate"] = Clone(encoder["bitrate"]), ["gain"] = Clone(encoder["gain"]), ["mute"] = Clone(encoder["mute"])
             };
-        }
-
-        private static int NextId(JsonArray list)
-        {
-            int next = 1;
-            foreach (JsonNode item in list)
-            {
-                next = Math.Max(next, (int)Number(item["id"], 0) + 1);
-            }
-            return next;
         }
     }
 }
