@@ -9,12 +9,12 @@ namespace DeviceStandIn
     /// <summary>
     /// The single-window output dock under /api/v1. Replies are HTTP 200 {"code":0,"msg","data"};
     /// a refused request gets its business code instead: 400 (bad or unknown value), 404 (no such
-    /// preset or route), 4011 (a 3840/2560-wide mode on an interface that does not own 4K) and 429
-    /// for every write while State.busy is true. A wrong login gets code 401. Unless
+    /// preset, stream, group or route), 4011 (a 3840/2560-wide mode on an interface that does not
+    /// own 4K) and 429 for every write while State.busy is true. A wrong login gets code 401. Unless
     /// State.auth_enabled is false, every other request carries the raw token in Authorization; a
     /// token the device does not hold (State.sessions) or whose expires_at has passed gets HTTP 401.
-    /// The window shows State.output.stream_id (a stream of State.sources), presets live in
-    /// State.presets, the USB/HDMI/DP rows in State.interfaces and the 4K owner in State.four_k.
+    /// The window shows State.output.stream_id (a stream in a group of State.sources), presets live
+    /// in State.presets, the USB/HDMI/DP rows in State.interfaces and the 4K owner in State.four_k.
     /// </summary>
     public sealed class U4Device : Family
     {
@@ -34,6 +34,9 @@ namespace DeviceStandIn
             Get("/api/v1/output/get", delegate(Request r) { return Ok(Window()); });
             Write("/api/v1/output/gain/set", SetGain);
             Get("/api/v1/source/groups/list", delegate(Request r) { return Ok(Clone(State["sources"])); });
+            Write("/api/v1/source/streams/add", AddStream);
+            Write("/api/v1/source/streams/modify", delegate(Request r) { return MergeRow(StreamsHolding(r.BodyObject["id"]), r.BodyObject); });
+            Write("/api/v1/source/streams/remove", delegate(Request r) { return Remove(StreamsHolding(r.BodyObject["id"]), r.BodyObject["id"]); });
             Write("/api/v1/output/source/set", SetSource);
             Get("/api/v1/preset/list", Presets);
             Write("/api/v1/preset/load", LoadPreset);
@@ -320,6 +323,59 @@ namespace DeviceStandIn
             }
             routes.Add(route);
             return Ok(null);
+        }
+
+        /// <summary>
+        /// Adds the stream (offline until it is seen) to the group named by group_id, or to the only
+        /// group, under the next free "sN" id unless it names one no other stream has.
+        /// </summary>
+        private Reply AddStream(Request request)
+        {
+            JsonArray groups = State["sources"].AsArray();
+            JsonObject stream = new JsonObject { ["status"] = 0, ["resolution"] = "", ["frame_rate"] = "", ["codec"] = "", ["bitrate"] = 0, ["audio_sampling"] = 0, ["audio_channels"] = 0 };
+            Merge(stream, request.BodyObject);
+            JsonNode group = stream["group_id"] == null && groups.Count == 1 ? groups[0] : Find(groups, stream["group_id"]);
+            if (group == null)
+            {
+                return Refused(404, "no such source group");
+            }
+            stream.Remove("group_id");
+            if (stream["id"] != null && Stream(stream["id"]) != null)
+            {
+                return Refused(400, "stream id already in use");
+            }
+            if (stream["id"] == null)
+            {
+                int next = 1;
+                foreach (JsonNode each in groups)
+                {
+                    foreach (JsonNode existing in each["streams"].AsArray())
+                    {
+                        int number;
+                        if (Id(existing["id"]).StartsWith("s", StringComparison.Ordinal) && int.TryParse(Id(existing["id"]).Substring(1), NumberStyles.None, CultureInfo.InvariantCulture, out number))
+                        {
+                            next = Math.Max(next, number + 1);
+                        }
+                    }
+                }
+                stream["id"] = "s" + next.ToString(CultureInfo.InvariantCulture);
+            }
+            group["streams"].AsArray().Add(stream);
+            return Ok(new JsonObject { ["id"] = Clone(stream["id"]) });
+        }
+
+        /// <summary>The streams of the group that holds the stream, or an empty list.</summary>
+        private JsonArray StreamsHolding(JsonNode id)
+        {
+            foreach (JsonNode group in State["sources"].AsArray())
+            {
+                JsonArray streams = group["streams"].AsArray();
+                if (Find(streams, id) != null)
+                {
+                    return streams;
+                }
+            }
+            return new JsonArray();
         }
 
         /// <summary>Merges the body into the row with its id; without an id, into the only row.</summary>
