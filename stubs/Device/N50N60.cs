@@ -20,17 +20,22 @@ namespace DeviceStandIn
     /// </summary>
     public sealed class N50N60Device : EncoderDecoderFamily
     {
+        private readonly JsonObject _factory;
+
         public N50N60Device(JsonObject state) : base(state)
         {
+            _factory = (JsonObject)Clone(state);
             Get("/api/systemctrl/users/auth_info_get", delegate(Request r) { return Ok(null); }, open: true);
             Post("/api/systemctrl/users/login", Login, open: true);
             Get("/api/systemctrl/system/getSystemInfo", SystemInfo);
             Get("/api/systemctrl/system/getHostname", delegate(Request r) { return Ok(new JsonObject { ["hostname"] = Clone(State["hostname"]) }); });
             Get("/api/systemctrl/system/setHostname", SetHostname);
             Get("/api/systemctrl/system/reboot", delegate(Request r) { State["system"]["persisTime"]["uptime"] = 0; return Ok(null); });
+            Post("/api/systemctrl/system/reFactory", FactoryReset);
             Get("/api/systemctrl/system_maintenance/get", delegate(Request r) { return Ok(Clone(State["maintenance"])); });
             Post("/api/systemctrl/system_maintenance/set", delegate(Request r) { Merge((JsonObject)State["maintenance"], r.BodyObject); return Ok(null); });
             Get("/api/networkmanager/network/GetEthernets", delegate(Request r) { return Ok(Clone(State["network"])); });
+            Post("/api/networkmanager/network/SetEthernets", SetEthernet);
             Get("/api/networkmanager/network/GetLinkinfo", delegate(Request r) { return Ok(Clone(State["links"])); });
             Get("/api/talk/queryLocalDeviceSerial", delegate(Request r) { return Reply.Json(new JsonObject { ["result"] = "ok", ["msg"] = new JsonObject { ["serial"] = Clone(State["system"]["version"]["serialNumber"]) } }); });
             Get("/api/networkmanager/static/routing/get", delegate(Request r) { return Ok(Clone(State["routes"])); });
@@ -75,6 +80,9 @@ namespace DeviceStandIn
             Get("/api/codec/decode/get", delegate(Request r) { return Ok(Clone(State["decode"])); });
             Get("/api/codec/decode/groups/list", delegate(Request r) { return Ok(Clone(State["sources"])); });
             Post("/api/codec/decode/add", Decode);
+            Get("/api/codec/discovery/scan", Scan);
+            Get("/api/codec/discovery/getDiscoveryServer", delegate(Request r) { return Ok(Clone(State["discovery_server"])); });
+            Post("/api/codec/discovery/setDiscoveryServer", delegate(Request r) { Merge((JsonObject)State["discovery_server"], r.BodyObject); return Ok(null); });
             Post("/api/codec/decode/output_set", SetOutput);
             Post("/api/codec/decode/set_gain", delegate(Request r) { State["decode"]["output_audio_gain"] = Clone(r.BodyObject["gain"]); return Ok(null); });
             Get("/api/codec/preset/list", delegate(Request r) { return Ok(Clone(State["presets"])); });
@@ -83,6 +91,7 @@ namespace DeviceStandIn
 
             Get("/api/record/recording/get_recording_status", delegate(Request r) { return Ok(Clone(State["recording"])); });
             Post("/api/record/recording/enable", EnableRecording);
+            Post("/api/record/record/settings", RecordSettings);
 
             Socket("/api_event/codec/websocket/ws", Codec);
         }
@@ -137,6 +146,15 @@ namespace DeviceStandIn
                 return Error("Host name is required.");
             }
             State["hostname"] = name;
+            return Ok(null);
+        }
+
+        /// <summary>Puts back the state the device started with; every session ends.</summary>
+        private Reply FactoryReset(Request request)
+        {
+            State.Clear();
+            Merge(State, _factory);
+            State["system"]["persisTime"]["uptime"] = 0;
             return Ok(null);
         }
 
@@ -229,6 +247,19 @@ namespace DeviceStandIn
             return Ok(new JsonObject { ["id"] = Clone(stream["id"]) });
         }
 
+        /// <summary>Merges the body into the interface it names (eth0 when it names none).</summary>
+        private Reply SetEthernet(Request request)
+        {
+            JsonObject body = request.BodyObject;
+            JsonObject ethernet = Find(List("network"), Text(body["name"]) ?? "eth0", "name");
+            if (ethernet == null)
+            {
+                return Error("Unknown interface: " + Text(body["name"]));
+            }
+            Merge(ethernet, body);
+            return Ok(null);
+        }
+
         private Reply AddRoute(Request request)
         {
             JsonObject route = (JsonObject)Clone(request.BodyObject);
@@ -301,6 +332,23 @@ namespace DeviceStandIn
             return Ok(null);
         }
 
+        /// <summary>The sources of every group that answer now.</summary>
+        private Reply Scan(Request request)
+        {
+            JsonArray found = new JsonArray();
+            foreach (JsonNode group in List("sources"))
+            {
+                foreach (JsonNode stream in group["streams"] as JsonArray ?? new JsonArray())
+                {
+                    if (Flag(stream["online"], false))
+                    {
+                        found.Add(Clone(stream));
+                    }
+                }
+            }
+            return Ok(found);
+        }
+
         /// <summary>Stores preset "id" with the given fields; the stream defaults to the current source.</summary>
         private Reply SavePreset(Request request)
         {
@@ -331,6 +379,21 @@ namespace DeviceStandIn
             }
             recording["recording_status"] = enable;
             recording["status"] = enable ? "recording" : "stopped";
+            return Ok(null);
+        }
+
+        /// <summary>The settings sit beside the recording status, which they cannot change.</summary>
+        private Reply RecordSettings(Request request)
+        {
+            JsonObject body = request.BodyObject;
+            foreach (string key in new[] { "recording_status", "status", "storage_ready", "storage_free_mb" })
+            {
+                if (body.ContainsKey(key))
+                {
+                    return Error(key + " is not a record setting.");
+                }
+            }
+            Merge((JsonObject)State["recording"], body);
             return Ok(null);
         }
 
