@@ -91,7 +91,7 @@ namespace DeviceStandIn
 
             Get("/api/record/recording/get_recording_status", delegate(Request r) { return Ok(Clone(State["recording"])); });
             Post("/api/record/recording/enable", EnableRecording);
-            Post("/api/record/record/settings", RecordSettings);
+            Post("/api/record/record/settings", delegate(Request r) { Merge((JsonObject)State["recording"], r.BodyObject); return Ok(null); });
 
             Socket("/api_event/codec/websocket/ws", Codec);
         }
@@ -379,21 +379,6 @@ namespace DeviceStandIn
             }
             recording["recording_status"] = enable;
             recording["status"] = enable ? "recording" : "stopped";
-            return Ok(null);
-        }
-
-        /// <summary>The settings sit beside the recording status, which they cannot change.</summary>
-        private Reply RecordSettings(Request request)
-        {
-            JsonObject body = request.BodyObject;
-            foreach (string key in new[] { "recording_status", "status", "storage_ready", "storage_free_mb" })
-            {
-                if (body.ContainsKey(key))
-                {
-                    return Error(key + " is not a record setting.");
-                }
-            }
-            Merge((JsonObject)State["recording"], body);
             return Ok(null);
         }
 
