@@ -15,14 +15,28 @@ namespace DeviceStandIn
     /// </summary>
     public sealed class N5N6Device : EncoderDecoderFamily
     {
+        private readonly JsonObject _factory;
+
         public N5N6Device(JsonObject state) : base(state)
         {
+            _factory = (JsonObject)Clone(state);
             Post("/api/user/authorize.json", Login, open: true);
             Get("/api/sys/system_info.json", SystemInfo);
             Get("/api/firmware/get.json", Firmware);
             Post("/api/device/get_hostname.json", delegate(Request r) { return Ok(new JsonObject { ["hostname"] = Clone(State["hostname"]) }); });
             Get("/api/sys/server_info.json", delegate(Request r) { return Ok(Clone(State["server"])); });
+            Post("/api/sys/reboot.json", Reboot);
+            Post("/api/sys/restore.json", Restore);
+            Get("/api/systemctrl/system_maintenance/get.json", delegate(Request r) { return Ok(Clone(State["maintenance"])); });
+            Post("/api/systemctrl/system_maintenance/set.json", delegate(Request r) { Merge((JsonObject)State["maintenance"], r.BodyObject); return Ok(null); });
             Get("/api/network/get.json", delegate(Request r) { return Ok(Clone(State["network"])); });
+            Post("/api/network/modify.json", delegate(Request r) { Merge((JsonObject)State["network"], r.BodyObject); return Ok(null); });
+            Get("/api/network/getStatic.json", delegate(Request r) { return Ok(Clone(State["routes"])); });
+            Post("/api/network/addStatic.json", AddRoute);
+            Post("/api/network/modifyStatic.json", delegate(Request r) { return Change(List("routes"), r.BodyObject, false); });
+            Post("/api/network/removeStatic.json", delegate(Request r) { return Change(List("routes"), r.BodyObject, true); });
+            Get("/api/ptz/get.json", delegate(Request r) { return Ok(Clone(State["ptz"])); });
+            Post("/api/ptz/ptzControl", PtzControl);
             Get("/api/mode/get.json", delegate(Request r) { return Ok(new JsonObject { ["mode"] = Clone(State["mode"]) }); });
             Get("/api/mode/status.json", ModeStatus);
             Post("/api/mode/switch.json", SwitchMode);
@@ -41,6 +55,12 @@ namespace DeviceStandIn
             Get("/api/decoderMode/current/get", CurrentSource);
             Get("/api/source/groups/list", Sources);
             Post("/api/output/source/set", SelectSource);
+            Post("/api/source/groups/streams/add", AddSource);
+            Post("/api/source/groups/streams/modify", delegate(Request r) { return Change(List("sources"), r.BodyObject, false); });
+            Post("/api/source/groups/streams/remove", delegate(Request r) { return Change(List("sources"), r.BodyObject, true); });
+            Post("/api/ndi/discovery/sources", DiscoverSources);
+            Get("/api/device/get_discovery_server.json", delegate(Request r) { return Ok(Clone(State["discovery_server"])); });
+            Post("/api/device/set_discovery_server.json", delegate(Request r) { Merge((JsonObject)State["discovery_server"], r.BodyObject); return Ok(null); });
             Post("/api/decoder/current/add.json", RecallPreset);
             Get("/api/preview/get", Preview);
             Get("/api/decoder/preset/get.json", LegacyPresets);
@@ -106,6 +126,47 @@ namespace DeviceStandIn
         private Reply Firmware(Request request)
         {
             return Ok(new JsonObject { ["softwareVersion"] = Clone(State["software_version"]), ["hardwareVersion"] = Clone(State["hardware_version"]) });
+        }
+
+        /// <summary>The device restarts: every session it held ends.</summary>
+        private Reply Reboot(Request request)
+        {
+            State["server"]["uptime"] = 0;
+            Sessions().Clear();
+            return Ok(null);
+        }
+
+        /// <summary>Every setting goes back to the state the device started with, and every session ends.</summary>
+        private Reply Restore(Request request)
+        {
+            State.Clear();
+            Merge(State, _factory);
+            Sessions().Clear();
+            return Ok(null);
+        }
+
+        private Reply AddRoute(Request request)
+        {
+            JsonObject route = (JsonObject)Clone(request.BodyObject);
+            route["id"] = NextId(List("routes"));
+            List("routes").Add(route);
+            return Ok(new JsonObject { ["id"] = Clone(route["id"]) });
+        }
+
+        /// <summary>Takes the "Action" (and "speed", "id" when given) as the camera's last command.</summary>
+        private Reply PtzControl(Request request)
+        {
+            JsonObject body = request.BodyObject;
+            JsonObject ptz = (JsonObject)State["ptz"];
+            ptz["last_action"] = Clone(body["Action"]);
+            foreach (string key in new[] { "speed", "id" })
+            {
+                if (body[key] != null)
+                {
+                    ptz[key] = Clone(body[key]);
+                }
+            }
+            return Ok(null);
         }
 
         /// <summary>After a switch the mode service answers "switching" for mode_switch_reads reads.</summary>
@@ -302,6 +363,39 @@ namespace DeviceStandIn
             State["decoder"]["stream_id"] = streamId;
             State["decoder"]["preset_id"] = -1;
             return Ok(null);
+        }
+
+        /// <summary>Adds a source under the next id; without a stream_id it gets "stream-" and that id.</summary>
+        private Reply AddSource(Request request)
+        {
+            JsonObject source = (JsonObject)Clone(request.BodyObject);
+            int id = NextId(List("sources"));
+            source["id"] = id;
+            if (string.IsNullOrEmpty(Text(source["stream_id"])))
+            {
+                source["stream_id"] = "stream-" + id.ToString(CultureInfo.InvariantCulture);
+            }
+            if (source["online"] == null)
+            {
+                source["online"] = false;
+            }
+            List("sources").Add(source);
+            return Ok(new JsonObject { ["id"] = id, ["stream_id"] = Clone(source["stream_id"]) });
+        }
+
+        /// <summary>The NDI sources seen on the network, those of one "group" when the body names it.</summary>
+        private Reply DiscoverSources(Request request)
+        {
+            string group = Text(request.BodyObject["group"]);
+            JsonArray found = new JsonArray();
+            foreach (JsonNode source in List("discovered"))
+            {
+                if (group == null || Text(source["group"]) == group)
+                {
+                    found.Add(Clone(source));
+                }
+            }
+            return Ok(found);
         }
 
         /// <summary>Recalls preset "id" (a string or a number): the decoder takes that preset's stream.</summary>
