@@ -10,8 +10,28 @@ namespace DeviceStandIn
     /// <summary>Replies {"result":"ok","msg":...,"data":...}; failures {"result":"error","msg":...}.</summary>
     public abstract class EncoderDecoderFamily : Family
     {
+        private readonly JsonObject _factory;
+
         protected EncoderDecoderFamily(JsonObject state) : base(state)
         {
+            _factory = (JsonObject)Clone(state);
+        }
+
+        /// <summary>Puts back the state the device started with; every session ends.</summary>
+        protected void FactoryReset()
+        {
+            State.Clear();
+            Merge(State, _factory);
+            Sessions().Clear();
+        }
+
+        /// <summary>Adds the static route in the body under the next id.</summary>
+        protected Reply AddRoute(Request request)
+        {
+            JsonObject route = (JsonObject)Clone(request.BodyObject);
+            route["id"] = NextId(List("routes"));
+            List("routes").Add(route);
+            return Ok(new JsonObject { ["id"] = Clone(route["id"]) });
         }
 
         protected JsonArray List(string name)

@@ -20,18 +20,15 @@ namespace DeviceStandIn
     /// </summary>
     public sealed class N50N60Device : EncoderDecoderFamily
     {
-        private readonly JsonObject _factory;
-
         public N50N60Device(JsonObject state) : base(state)
         {
-            _factory = (JsonObject)Clone(state);
             Get("/api/systemctrl/users/auth_info_get", delegate(Request r) { return Ok(null); }, open: true);
             Post("/api/systemctrl/users/login", Login, open: true);
             Get("/api/systemctrl/system/getSystemInfo", SystemInfo);
             Get("/api/systemctrl/system/getHostname", delegate(Request r) { return Ok(new JsonObject { ["hostname"] = Clone(State["hostname"]) }); });
             Get("/api/systemctrl/system/setHostname", SetHostname);
             Get("/api/systemctrl/system/reboot", delegate(Request r) { State["system"]["persisTime"]["uptime"] = 0; return Ok(null); });
-            Post("/api/systemctrl/system/reFactory", FactoryReset);
+            Post("/api/systemctrl/system/reFactory", delegate(Request r) { FactoryReset(); State["system"]["persisTime"]["uptime"] = 0; return Ok(null); });
             Get("/api/systemctrl/system_maintenance/get", delegate(Request r) { return Ok(Clone(State["maintenance"])); });
             Post("/api/systemctrl/system_maintenance/set", delegate(Request r) { Merge((JsonObject)State["maintenance"], r.BodyObject); return Ok(null); });
             Get("/api/networkmanager/network/GetEthernets", delegate(Request r) { return Ok(Clone(State["network"])); });
@@ -149,15 +146,6 @@ namespace DeviceStandIn
             return Ok(null);
         }
 
-        /// <summary>Puts back the state the device started with; every session ends.</summary>
-        private Reply FactoryReset(Request request)
-        {
-            State.Clear();
-            Merge(State, _factory);
-            State["system"]["persisTime"]["uptime"] = 0;
-            return Ok(null);
-        }
-
         /// <summary>Switches the work mode named in the query; the device answers a bare true.</summary>
         private Reply SetMode(Request request)
         {
@@ -257,14 +245,6 @@ namespace DeviceStandIn
                 return Error("Unknown interface: " + Text(body["name"]));
             }
             Merge(ethernet, body);
-            return Ok(null);
-        }
-
-        private Reply AddRoute(Request request)
-        {
-            JsonObject route = (JsonObject)Clone(request.BodyObject);
-            route["id"] = NextId(List("routes"));
-            List("routes").Add(route);
             return Ok(null);
         }
 

@@ -15,18 +15,15 @@ namespace DeviceStandIn
     /// </summary>
     public sealed class N5N6Device : EncoderDecoderFamily
     {
-        private readonly JsonObject _factory;
-
         public N5N6Device(JsonObject state) : base(state)
         {
-            _factory = (JsonObject)Clone(state);
             Post("/api/user/authorize.json", Login, open: true);
             Get("/api/sys/system_info.json", SystemInfo);
             Get("/api/firmware/get.json", Firmware);
             Post("/api/device/get_hostname.json", delegate(Request r) { return Ok(new JsonObject { ["hostname"] = Clone(State["hostname"]) }); });
             Get("/api/sys/server_info.json", delegate(Request r) { return Ok(Clone(State["server"])); });
             Post("/api/sys/reboot.json", Reboot);
-            Post("/api/sys/restore.json", Restore);
+            Post("/api/sys/restore.json", delegate(Request r) { FactoryReset(); return Ok(null); });
             Get("/api/systemctrl/system_maintenance/get.json", delegate(Request r) { return Ok(Clone(State["maintenance"])); });
             Post("/api/systemctrl/system_maintenance/set.json", delegate(Request r) { Merge((JsonObject)State["maintenance"], r.BodyObject); return Ok(null); });
             Get("/api/network/get.json", delegate(Request r) { return Ok(Clone(State["network"])); });
@@ -134,23 +131,6 @@ namespace DeviceStandIn
             State["server"]["uptime"] = 0;
             Sessions().Clear();
             return Ok(null);
-        }
-
-        /// <summary>Every setting goes back to the state the device started with, and every session ends.</summary>
-        private Reply Restore(Request request)
-        {
-            State.Clear();
-            Merge(State, _factory);
-            Sessions().Clear();
-            return Ok(null);
-        }
-
-        private Reply AddRoute(Request request)
-        {
-            JsonObject route = (JsonObject)Clone(request.BodyObject);
-            route["id"] = NextId(List("routes"));
-            List("routes").Add(route);
-            return Ok(new JsonObject { ["id"] = Clone(route["id"]) });
         }
 
         /// <summary>Takes the "Action" (and "speed", "id" when given) as the camera's last command.</summary>
