@@ -17,6 +17,22 @@ namespace DeviceStandIn
             _factory = (JsonObject)Clone(state);
         }
 
+        protected override Reply AuthFailure()
+        {
+            return Reply.Json(new JsonObject { ["result"] = "auth-failed", ["msg"] = "Not logged in or wrong user name or password." });
+        }
+
+        /// <summary>Checks the user (sent under userKey) and password and hands out a token.</summary>
+        protected Reply Login(Request request, string userKey)
+        {
+            JsonObject body = request.BodyObject;
+            if (!CheckLogin(Text(body[userKey]), Text(body["password"])))
+            {
+                return AuthFailure();
+            }
+            return Ok(new JsonObject { ["token"] = NewToken() });
+        }
+
         /// <summary>Puts back the state the device started with; every session ends.</summary>
         protected void FactoryReset()
         {

@@ -23,7 +23,7 @@ namespace DeviceStandIn
         public N50N60Device(JsonObject state) : base(state)
         {
             Get("/api/systemctrl/users/auth_info_get", delegate(Request r) { return Ok(null); }, open: true);
-            Post("/api/systemctrl/users/login", Login, open: true);
+            Post("/api/systemctrl/users/login", delegate(Request r) { return Login(r, "username"); }, open: true);
             Get("/api/systemctrl/system/getSystemInfo", SystemInfo);
             Get("/api/systemctrl/system/getHostname", delegate(Request r) { return Ok(new JsonObject { ["hostname"] = Clone(State["hostname"]) }); });
             Get("/api/systemctrl/system/setHostname", SetHostname);
@@ -96,22 +96,6 @@ namespace DeviceStandIn
         protected override bool Authorized(Request request)
         {
             return IsToken(request.Header("Authorization"));
-        }
-
-        protected override Reply AuthFailure()
-        {
-            return Reply.Json(new JsonObject { ["result"] = "auth-failed", ["msg"] = "Not logged in or wrong user name or password." });
-        }
-
-        private Reply Login(Request request)
-        {
-            JsonObject body = request.BodyObject;
-            if (!CheckLogin(Text(body["username"]), Text(body["password"])))
-            {
-                return AuthFailure();
-            }
-            string token = NewToken();
-            return Ok(new JsonObject { ["token"] = token });
         }
 
         /// <summary>The parts of the system record that the query asks for (all of them without a query).</summary>

@@ -17,7 +17,7 @@ namespace DeviceStandIn
     {
         public N5N6Device(JsonObject state) : base(state)
         {
-            Post("/api/user/authorize.json", Login, open: true);
+            Post("/api/user/authorize.json", delegate(Request r) { return Login(r, "user"); }, open: true);
             Get("/api/sys/system_info.json", SystemInfo);
             Get("/api/firmware/get.json", Firmware);
             Post("/api/device/get_hostname.json", delegate(Request r) { return Ok(new JsonObject { ["hostname"] = Clone(State["hostname"]) }); });
@@ -91,22 +91,6 @@ namespace DeviceStandIn
                 }
             }
             return false;
-        }
-
-        protected override Reply AuthFailure()
-        {
-            return Reply.Json(new JsonObject { ["result"] = "auth-failed", ["msg"] = "Not logged in or wrong user name or password." });
-        }
-
-        private Reply Login(Request request)
-        {
-            JsonObject body = request.BodyObject;
-            if (!CheckLogin(Text(body["user"]), Text(body["password"])))
-            {
-                return AuthFailure();
-            }
-            string token = NewToken();
-            return Ok(new JsonObject { ["token"] = token });
         }
 
         private Reply SystemInfo(Request request)
