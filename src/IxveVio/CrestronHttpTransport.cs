@@ -226,7 +226,7 @@ namespace IxveVio
         private void SendHttps(ApiRequest source, TransportCallback callback)
         {
             HttpsClientRequest request = new HttpsClientRequest();
-            request.Url = new global::Crestron.SimplSharp.Net.Http.UrlParser(Join(source.Path));
+            request.Url = new global::Crestron.SimplSharp.Net.Https.UrlParser(Join(source.Path));
             request.RequestType = ParseHttpsMethod(source.Method);
             request.KeepAlive = true;
             if (!string.IsNullOrEmpty(source.Body))
@@ -261,6 +261,13 @@ namespace IxveVio
                 catch (Exception exception)
                 {
                     normalized = ExceptionResponse(exception);
+                }
+                finally
+                {
+                    if (response != null)
+                    {
+                        response.Dispose();
+                    }
                 }
                 // Same normalization as the HTTP path: a missing response, status 0 or a non-OK
                 // error becomes an error response.

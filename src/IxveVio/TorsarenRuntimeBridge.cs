@@ -1331,8 +1331,8 @@ namespace IxveVio
                 string mode = FirstTelemetry(q.Get("encodingMode"), new[] { "encode_mode", "select" });
                 // Bitrate and connections are blanked by the same mode and no-signal rules as the
                 // suppression check.
-                if ((business == "hb" && mode.IndexOf("hb", StringComparison.Ordinal) < 0 && mode != "0" && mode != "2") ||
-                    (business == "hx" && mode.IndexOf("hx", StringComparison.Ordinal) < 0 && mode != "1" && mode != "2") ||
+                if ((business == "hb" && mode.Length > 0 && mode.IndexOf("hb", StringComparison.Ordinal) < 0 && mode != "0" && mode != "2") ||
+                    (business == "hx" && mode.Length > 0 && mode.IndexOf("hx", StringComparison.Ordinal) < 0 && mode != "1" && mode != "2") ||
                     BooleanText(FirstNode(q.Get("capture"), new[] { "video_signal", "signal", "input_signal" })) == "0")
                     return string.Empty;
                 if (field == "connections") return FirstTelemetry(status, new[] { "connections", "connection_count", "connection_num" });

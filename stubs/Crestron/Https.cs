@@ -13,6 +13,12 @@ namespace Crestron.SimplSharp.Net.Https
 
     public delegate void HttpsClientResponseCallback(HttpsClientResponse response, HTTPS_CALLBACK_ERROR error);
 
+    public sealed class UrlParser
+    {
+        public UrlParser(string url) { Url = url; }
+        public string Url { get; private set; }
+    }
+
     public sealed class HttpsClientRequest
     {
         public HttpsClientRequest() { Header = new HttpHeaders(); }

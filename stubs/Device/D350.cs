@@ -6,10 +6,11 @@ namespace DeviceStandIn
 {
     /// <summary>
     /// The multiview decoder under /api. Replies are {"result":"ok","data":X}; a refused request
-    /// gets {"result":"error","code":"3"} (no such output, window, stream, layout or preview
-    /// entry) or code "4" (a window change for a layout the canvas no longer shows). The session
-    /// travels as the JSON text {"token"} in the "app" header; a wrong login or a token the device
-    /// does not hold (State.sessions) gets {"result":"auth-failed","code":"2"}. Sources live in
+    /// gets {"result":"error","code":"3","msg":...} (no such output, window, stream, layout or
+    /// preview entry) or code "4" (a window change for a layout the canvas no longer shows). The
+    /// session travels as the JSON text {"token"} in the "app" header; a wrong login gets
+    /// {"result":"auth-failed","code":"2","msg":...}, and a token the device does not hold
+    /// (State.sessions) gets {"result":"error","code":"2","msg":"Token expired"}. Sources live in
     /// State.groups, the preview list in State.preview, layouts in State.layouts and each output's
     /// canvas (layout_id and windows) in State.outputs[].canvas.
     /// </summary>
@@ -42,14 +43,14 @@ namespace DeviceStandIn
 
         protected override Reply AuthFailure()
         {
-            return Reply.Json(new JsonObject { ["result"] = "auth-failed", ["code"] = "2" });
+            return Reply.Json(new JsonObject { ["result"] = "error", ["code"] = "2", ["msg"] = "Token expired" });
         }
 
         private Reply Login(Request request)
         {
             if (!CheckLogin(Text(request.BodyObject["username"]), Text(request.BodyObject["password"])))
             {
-                return AuthFailure();
+                return Reply.Json(new JsonObject { ["result"] = "auth-failed", ["code"] = "2", ["msg"] = "Wrong user name or password" });
             }
             string token = NewToken();
             return Ok(new JsonObject { ["token"] = token });
@@ -263,7 +264,7 @@ namespace DeviceStandIn
 
         private static Reply Refused(string code)
         {
-            return Reply.Json(new JsonObject { ["result"] = "error", ["code"] = code });
+            return Reply.Json(new JsonObject { ["result"] = "error", ["code"] = code, ["msg"] = code == "4" ? "Layout changed" : "No such item" });
         }
 
         private static string Text(JsonNode node)

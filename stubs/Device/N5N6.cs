@@ -175,13 +175,9 @@ namespace DeviceStandIn
             return Ok(new JsonObject { ["select"] = (int)select });
         }
 
-        /// <summary>The NDI block that "types" names: ndifull (also ndihb) or ndihx.</summary>
+        /// <summary>The NDI block that "types" names: ndifull or ndihx.</summary>
         private JsonObject NdiBlock(string type)
         {
-            if (type == "ndihb")
-            {
-                type = "ndifull";
-            }
             return type == "ndifull" || type == "ndihx" ? State["ndi"][type] as JsonObject : null;
         }
 
@@ -190,7 +186,7 @@ namespace DeviceStandIn
         {
             string type = request.Query("types");
             JsonObject block = NdiBlock(type);
-            if (block == null || type == "ndihb")
+            if (block == null)
             {
                 return Error("Unknown NDI type: " + type);
             }
@@ -217,7 +213,7 @@ namespace DeviceStandIn
         {
             string type = request.Query("types");
             JsonObject block = NdiBlock(type);
-            if (block == null || type == "ndihb")
+            if (block == null)
             {
                 return Error("Unknown NDI type: " + type);
             }

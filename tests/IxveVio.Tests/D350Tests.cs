@@ -306,7 +306,7 @@ namespace IxveVio.Tests
         }
 
         /// <summary>
-        /// A token the device no longer holds is answered auth-failed: the session signs in again
+        /// A token the device no longer holds is answered with code 2: the session signs in again
         /// once and sends the command, or, when that sign-in is refused too, ends in AuthFailed.
         /// </summary>
         [Theory]

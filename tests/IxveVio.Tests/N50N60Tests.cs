@@ -238,6 +238,12 @@ namespace IxveVio.Tests
                 h.Bridge.RefreshQsys();
                 WaitFor(delegate { return h.Bridge.GetFeedback("HbChannel"); }, "Renamed", "HbChannel");
                 WaitFor(delegate { return h.Bridge.GetFeedback("HxBitrateBps"); }, "6100000", "HxBitrateBps");
+
+                // A device that reports no encoding mode blanks nothing.
+                h.Device.Update(delegate(JsonObject s) { s["encode_mode"] = null; });
+                h.Bridge.RefreshQsys();
+                WaitFor(delegate { return h.Bridge.GetSection("encodingMode"); }, "{\"encode_mode\":null}", "encodingMode");
+                Assert.Equal("148000000|2|6100000", h.Bridge.GetFeedback("HbBitrateBps") + "|" + h.Bridge.GetFeedback("HbConnections") + "|" + h.Bridge.GetFeedback("HxBitrateBps"));
             }
         }
 

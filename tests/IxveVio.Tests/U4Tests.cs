@@ -119,6 +119,11 @@ namespace IxveVio.Tests
                 Assert.Equal("OperationCallback 74|1|0|", h.Operation(SetOutputAudio, () => h.Bridge.SetU4Audio("DP", 0)));
                 Assert.Equal("OperationCallback 72|1|0|", h.Operation(SetOutputResolution, () => h.Bridge.SetResolution("DP", "1280x720p60")));
                 Assert.Equal("DockOutputCallback 3|DP|1|1|0|1280x720p60|1280x720p60|RGB||0|48000|2", h.Last("DockOutputCallback 3|"));
+                // The output may be named by "interface" instead of "id".
+                Assert.Equal("OperationCallback 72|1|0|", h.Operation(SetOutputResolution, () => h.Bridge.Execute(SetOutputResolution, "{\"interface\":\"DP\",\"resolution\":\"1920x1080p60\"}")));
+                Assert.Equal("OperationCallback 22|1|0|", h.Operation(SetOutput, () => h.Bridge.Execute(SetOutput, "{\"interface\":\"DP\",\"audio_enable\":true}")));
+                Assert.Equal("OperationCallback 74|1|0|", h.Operation(SetOutputAudio, () => h.Bridge.Execute(SetOutputAudio, "{\"interface\":\"DP\",\"audio_enable\":false}")));
+                Assert.Equal("1920x1080p60|False", h.Device.Read(s => (string)Interface(s, "DP")["resolution"] + "|" + (bool)Interface(s, "DP")["audio_enable"]));
                 Assert.StartsWith("OperationCallback 72|0|1401|", h.Operation(SetOutputResolution, () => h.Bridge.SetResolution("USB", "1920x1080p60")));
                 h.Bridge.SelectDockOutput(1);
                 Assert.StartsWith("OperationCallback 22|0|1401|", h.Operation(SetOutput, () => h.Bridge.ApplyDockResolutionSlot(5, 1, "")));

@@ -433,8 +433,8 @@ namespace Torsaren.Crestron.Core
         {
             if (string.Equals(_sessionKey, sessionKey, StringComparison.Ordinal)) return;
             Detach();
-            _sessionKey = sessionKey;
             _session = SessionRegistry.Attach(sessionKey);
+            _sessionKey = sessionKey;
         }
 
         /// <summary>

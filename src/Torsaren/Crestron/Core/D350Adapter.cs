@@ -87,10 +87,10 @@ namespace Torsaren.Crestron.Core
             if (status < 200 || status >= 300) return Failure(CanonicalError.ApiError, "HTTP " + status);
             if (root.Get("result").AsString("") != "ok")
             {
-                // "msg" is preferred over "code". Code "2" or result "auth-failed" counts as an
+                // "code" is preferred over "msg". Code "2" or result "auth-failed" counts as an
                 // auth failure, and any other refusal as a rejected command. A code that is not
                 // numeric is reported as "unknown".
-                string code = root.Get("msg").AsString(root.Get("code").AsString(""));
+                string code = root.Get("code").AsString(root.Get("msg").AsString(""));
                 int n;
                 return Failure(code == "2" || root.Get("result").AsString("") == "auth-failed" ? CanonicalError.AuthFailed : CanonicalError.CommandRejected,
                     "D350 rejected request (code " + (int.TryParse(code, out n) ? n.ToString() : "unknown") + ").");

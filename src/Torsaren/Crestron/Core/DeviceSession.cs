@@ -146,15 +146,15 @@ namespace Torsaren.Crestron.Core {
         // in the queue.
         _queue.Add(new QueuedOperation{Operation=operation,Arguments=arguments??JsonValue.Object(),Priority=priority,CoalesceKey=coalesceKey,Callback=callback,Sequence=++_sequence}); SortQueue(); if(ShouldRenewToken()&&!_requestActive){_auth.Clear();Authenticate();return;} ProcessNext(); }
     }
-    public void RefreshCore(){
+    public void RefreshCore(){ lock(_sync){
       // The generic path runs PollQsys only after a successful GetWorkMode. PollQsys picks encoder
       // or decoder reads from _state.Mode, and Apply has updated it by the time this callback
       // runs.
       if(_state.Capabilities.Supports("Matrix"))RefreshMatrix(QueuePriority.Normal,true);
       else if(_state.Capabilities.Supports("RecorderChannels"))RefreshRecorder(QueuePriority.Normal,true);
       else if(_state.Capabilities.Supports("Multiview"))RefreshMultiview(QueuePriority.Normal);
-      else{ Execute(DeviceOperation.GetDeviceInfo,JsonValue.Object(),QueuePriority.Normal,"read:device",null); if(_adapter!=null&&_adapter.Family==AdapterFamily.N5N6) Execute(DeviceOperation.GetFirmware,JsonValue.Object(),QueuePriority.Normal,"read:firmware",null); Execute(DeviceOperation.GetHostname,JsonValue.Object(),QueuePriority.Normal,"read:hostname",null); Execute(DeviceOperation.GetWorkMode,JsonValue.Object(),QueuePriority.Normal,"read:mode",delegate(DeviceOperation op,AdapterResult result){ if(result.Success)PollQsys(QueuePriority.Low);}); }}
-    public void RefreshQsys(){ if(_adapter==null||!_auth.IsAuthenticated) return; PollQsys(QueuePriority.Normal); }
+      else{ Execute(DeviceOperation.GetDeviceInfo,JsonValue.Object(),QueuePriority.Normal,"read:device",null); if(_adapter!=null&&_adapter.Family==AdapterFamily.N5N6) Execute(DeviceOperation.GetFirmware,JsonValue.Object(),QueuePriority.Normal,"read:firmware",null); Execute(DeviceOperation.GetHostname,JsonValue.Object(),QueuePriority.Normal,"read:hostname",null); Execute(DeviceOperation.GetWorkMode,JsonValue.Object(),QueuePriority.Normal,"read:mode",delegate(DeviceOperation op,AdapterResult result){ if(result.Success)PollQsys(QueuePriority.Low);}); }}}
+    public void RefreshQsys(){ lock(_sync){ if(_adapter==null||!_auth.IsAuthenticated) return; PollQsys(QueuePriority.Normal); }}
     void PollQsys(QueuePriority priority){
       // The encoder list is filtered by what the adapter family supports; the decoder list is not.
       // Keys use the numeric operation value, for example "qsys:50".
@@ -342,7 +342,7 @@ namespace Torsaren.Crestron.Core {
       if(source.Operation==DeviceOperation.SetOutput&&_adapter.Family==AdapterFamily.N5N6){string label=_state.Device.Model=="N5"?"SDI":"HDMI";var expected=JsonValue.Object();foreach(var key in new[]{"enable","channels","volume","mute","samplerate"})if(source.Arguments.Get(key).Kind!=JsonKind.Null)expected.Set(key,source.Arguments.Get(key));if(expected.ObjectValue.Count==0)return false;if(expected.Get("samplerate").Kind!=JsonKind.Null)expected.Set("samplerate",JsonValue.From(expected.Get("samplerate").AsInt(0)/1000.0));foreach(var tab in readback.ArrayValue)if(tab.Get("label").AsString(tab.Get("mode").AsString(tab.Get("type").AsString("")))==label&&tab.Get("support").AsBoolean(true)&&tab.Get("visible").AsBoolean(true))return QsysOperations.Contains(tab,expected);return false;}
       // Needs id plus at least one setting. "auto" in any case is compared as lowercase, for
       // example "AUTO" becomes "auto".
-      if(source.Operation==DeviceOperation.SetOutput&&_state.Capabilities.Supports("SingleWindowDock")){var expected=JsonValue.Object().Set("id",source.Arguments.Get("id"));foreach(var key in new[]{"resolution","audio_enable","color_sampling"})if(source.Arguments.Get(key).Kind!=JsonKind.Null)expected.Set(key,source.Arguments.Get(key));if(expected.Get("resolution").AsString("").Equals("auto",StringComparison.OrdinalIgnoreCase))expected.Set("resolution",JsonValue.From("auto"));return expected.ObjectValue.Count>1 && QsysOperations.Contains(readback,expected);}
+      if(source.Operation==DeviceOperation.SetOutput&&_state.Capabilities.Supports("SingleWindowDock")){var expected=JsonValue.Object().Set("id",JsonValue.From(source.Arguments.Get("id").AsString(source.Arguments.Get("interface").AsString(null))));foreach(var key in new[]{"resolution","audio_enable","color_sampling"})if(source.Arguments.Get(key).Kind!=JsonKind.Null)expected.Set(key,source.Arguments.Get(key));if(expected.Get("resolution").AsString("").Equals("auto",StringComparison.OrdinalIgnoreCase))expected.Set("resolution",JsonValue.From("auto"));return expected.ObjectValue.Count>1 && QsysOperations.Contains(readback,expected);}
       // Verified when the id no longer appears in the preset list in state.
       if(source.Operation==DeviceOperation.DeletePreset){int id=source.Arguments.Get("id").AsInt(-1);if(id<0)return false;for(int i=0;i<_state.Presets.Count;i++)if(_state.Presets[i].Id==id)return false;return true;}
       // A preset list wrapped in "position" is compared as the list itself.

@@ -13,7 +13,7 @@ namespace Torsaren.Crestron.Core
         /// ObjectValue without checking Kind first.
         /// </summary>
         private static readonly IList<JsonValue> EmptyArray = new List<JsonValue>().AsReadOnly();
-        private static readonly IDictionary<string, JsonValue> EmptyObject = new Dictionary<string, JsonValue>();
+        private static readonly IDictionary<string, JsonValue> EmptyObject = new System.Collections.ObjectModel.ReadOnlyDictionary<string, JsonValue>(new Dictionary<string, JsonValue>());
         private readonly object _value;
 
         private JsonValue(JsonKind kind, object value) { Kind = kind; _value = value; }

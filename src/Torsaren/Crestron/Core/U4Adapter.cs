@@ -137,7 +137,7 @@ namespace Torsaren.Crestron.Core
             info.Firmware = FirstString(version, info.Firmware, "software_version");
             info.HardwareVersion = FirstString(version, info.HardwareVersion, "hardware_version");
             info.SerialNumber = FirstString(version, info.SerialNumber, "serial_number");
-            info.UptimeSeconds = data.Path("uptime", "uptime").NumberValue;
+            if (data.Path("uptime", "uptime").Kind == JsonKind.Number) info.UptimeSeconds = data.Path("uptime", "uptime").NumberValue;
         }
 
         protected override WorkMode ReadMode(JsonValue data)
