@@ -216,7 +216,7 @@ namespace Torsaren.Crestron.Core
             string serial = QsysProjection.ReportedSerial(data);
             if (!string.IsNullOrEmpty(serial)) info.SerialNumber = serial;
             info.NdiSdkVersion = FirstString(version, FirstString(data, info.NdiSdkVersion, "ndiVersion", "ndi_version", "ndi_sdk_version"), "ndiVersion", "ndi_version", "ndiSdkVersion");
-            if (data.Path("persisTime", "uptime").Kind == JsonKind.Number) info.UptimeSeconds = data.Path("persisTime", "uptime").NumberValue;
+            info.UptimeSeconds = FirstNumber(data.Get("persisTime"), info.UptimeSeconds, "uptime");
         }
 
         protected override WorkMode ReadMode(JsonValue data)

@@ -137,7 +137,7 @@ namespace Torsaren.Crestron.Core
             info.Firmware = FirstString(version, info.Firmware, "software_version");
             info.HardwareVersion = FirstString(version, info.HardwareVersion, "hardware_version");
             info.SerialNumber = FirstString(version, info.SerialNumber, "serial_number");
-            if (data.Path("uptime", "uptime").Kind == JsonKind.Number) info.UptimeSeconds = data.Path("uptime", "uptime").NumberValue;
+            info.UptimeSeconds = FirstNumber(data.Get("uptime"), info.UptimeSeconds, "uptime");
         }
 
         protected override WorkMode ReadMode(JsonValue data)
