@@ -40,7 +40,7 @@ namespace IxveVio
                 UriBuilder builder = new UriBuilder(_baseUrl)
                 {
                     Scheme = _useHttps ? "wss" : "ws",
-                    Path = "/api_event/codec/websocket/ws",
+                    Path = RealtimeCodecProjection.N60CodecPath,
                     Query = string.Empty,
                     Fragment = string.Empty
                 };
@@ -431,7 +431,7 @@ namespace IxveVio
                                 // The buffer is capped at 262144 bytes (256 KiB). An oversized or
                                 // malformed fragment drops the whole buffered message.
                                 if (data != null && length <= (uint)data.Length &&
-                                    _incoming.Length + length <= 262144L)
+                                    _incoming.Length + length <= RealtimeCodecProjection.MaximumMessageCharacters)
                                 {
                                     _incoming.Write(data, 0, (int)length);
                                     // The full buffer is decoded again after each fragment. It is
@@ -562,7 +562,7 @@ namespace IxveVio
                 {
                     return;
                 }
-                byte[] data = Encoding.UTF8.GetBytes("{\"heartbeat\":true}");
+                byte[] data = Encoding.UTF8.GetBytes(RealtimeCodecProjection.Heartbeat);
                 try
                 {
                     if (!Accepted(socket.SendAsync(data, (uint)data.Length,

@@ -162,8 +162,8 @@ namespace Torsaren.Crestron.Core {
       else if(_state.Capabilities.Supports("RecorderChannels"))RefreshRecorder(priority,true);
       else if(_state.Capabilities.Supports("Multiview"))RefreshMultiview(priority);
       else if(_state.Capabilities.Supports("SingleWindowDock")){foreach(var op in new[]{DeviceOperation.GetDecoderStatus,DeviceOperation.GetPresets,DeviceOperation.GetOutputs,DeviceOperation.GetFourKOwner,DeviceOperation.GetDeviceRuntime})Execute(op,JsonValue.Object(),priority,"dock:"+op,null);return;}
-      else if(_state.Mode==WorkMode.Encode&&_state.Capabilities.Supports("Encode")){ int[] encOps={50,52,53,55,57,59,61,62,65,76,77,78}; for(int i=0;i<encOps.Length;i++) if(QsysOperations.Supports(_adapter.Family,(DeviceOperation)encOps[i])) Execute((DeviceOperation)encOps[i],JsonValue.Object(),priority,"qsys:"+encOps[i].ToString(),null); if(_state.Capabilities.Supports("StreamManagement")){Execute(DeviceOperation.GetNetEncoder,JsonValue.Object(),priority,"qsys:63",null);Execute(DeviceOperation.GetAudioEncoders,JsonValue.Object(),priority,"qsys:67",null);Execute(DeviceOperation.GetStreams,JsonValue.Object(),priority,"qsys:25",null);} }
-      else if(_state.Mode==WorkMode.Decode||_state.Mode==WorkMode.DecoderOnly){ int[] decOps={17,21,71,73,80}; for(int i=0;i<decOps.Length;i++) Execute((DeviceOperation)decOps[i],JsonValue.Object(),priority,"qsys:"+decOps[i].ToString(),null); if(_state.Capabilities.Supports("FourKOwner"))Execute(DeviceOperation.GetFourKOwner,JsonValue.Object(),priority,"qsys:23",null); }
+      else if(_state.Mode==WorkMode.Encode&&_state.Capabilities.Supports("Encode")){ DeviceOperation[] encOps={DeviceOperation.GetEncodingMode,DeviceOperation.GetEncoderCapture,DeviceOperation.GetNdiHbConfig,DeviceOperation.GetNdiHxConfig,DeviceOperation.GetNdiHbEncoder,DeviceOperation.GetNdiHxEncoder,DeviceOperation.GetNdiHbStatus,DeviceOperation.GetNdiHxStatus,DeviceOperation.GetInputAudio,DeviceOperation.GetEncodingModes,DeviceOperation.GetVideoInputs,DeviceOperation.GetAudioInputs}; for(int i=0;i<encOps.Length;i++) if(QsysOperations.Supports(_adapter.Family,encOps[i])) Execute(encOps[i],JsonValue.Object(),priority,"qsys:"+(int)encOps[i],null); if(_state.Capabilities.Supports("StreamManagement")){Execute(DeviceOperation.GetNetEncoder,JsonValue.Object(),priority,"qsys:63",null);Execute(DeviceOperation.GetAudioEncoders,JsonValue.Object(),priority,"qsys:67",null);Execute(DeviceOperation.GetStreams,JsonValue.Object(),priority,"qsys:25",null);} }
+      else if(_state.Mode==WorkMode.Decode||_state.Mode==WorkMode.DecoderOnly){ DeviceOperation[] decOps={DeviceOperation.GetPresets,DeviceOperation.GetOutputs,DeviceOperation.GetOutputResolutions,DeviceOperation.GetOutputAudio,DeviceOperation.GetOutputSummary}; for(int i=0;i<decOps.Length;i++) Execute(decOps[i],JsonValue.Object(),priority,"qsys:"+(int)decOps[i],null); if(_state.Capabilities.Supports("FourKOwner"))Execute(DeviceOperation.GetFourKOwner,JsonValue.Object(),priority,"qsys:23",null); }
       // The dock branch has already returned with its own runtime read. Matrix, recorder and
       // multiview devices never get this read.
       if(_state.Capabilities.Supports("Matrix")||_state.Capabilities.Supports("RecorderChannels")||_state.Capabilities.Supports("Multiview"))return;
@@ -274,26 +274,26 @@ namespace Torsaren.Crestron.Core {
     bool ShouldRenewToken() { return _adapter!=null&&_adapter.Family==AdapterFamily.U4&&_auth.ExpiresAtUnixSeconds>0&&_auth.ExpiresAtUnixSeconds<=_clock.UnixSeconds+60; }
     /// <summary>
     /// Null means the command completes from its own response without a readback. Family
-    /// capabilities take precedence over the numeric and named tables.
+    /// capabilities take precedence over the two operation tables.
     /// </summary>
     DeviceOperation? VerificationFor(DeviceOperation operation) {
       if(_state.Capabilities.Supports("Matrix"))return MatrixVerification(operation);
       if(_state.Capabilities.Supports("RecorderChannels"))return RecorderVerification(operation);
       if(_state.Capabilities.Supports("Multiview"))return operation==DeviceOperation.SelectSource||operation==DeviceOperation.SelectPreview||operation==DeviceOperation.SelectLayout||operation==DeviceOperation.ClearWindow?(DeviceOperation?)DeviceOperation.GetCanvas:operation==DeviceOperation.AddPreview||operation==DeviceOperation.RemovePreview?(DeviceOperation?)DeviceOperation.GetPresets:null;
-      switch((int)operation){
-        case 51: return DeviceOperation.GetEncodingMode;
-        case 54: return DeviceOperation.GetNdiHbConfig;
-        case 56: return DeviceOperation.GetNdiHxConfig;
-        case 58: return DeviceOperation.GetNdiHbEncoder;
-        case 60: return DeviceOperation.GetNdiHxEncoder;
-        case 64: return DeviceOperation.GetNetEncoder;
-        case 66: return DeviceOperation.GetInputAudio;
-        case 68: return DeviceOperation.GetAudioEncoders;
-        case 69: return DeviceOperation.GetEncoderCapture;
-        case 70: return DeviceOperation.GetHostname;
-        case 72: return DeviceOperation.GetOutputSummary;
-        case 74: return DeviceOperation.GetOutputAudio;
-        case 75: return DeviceOperation.GetDecoderStatus; }
+      switch(operation){
+        case DeviceOperation.SetEncodingMode: return DeviceOperation.GetEncodingMode;
+        case DeviceOperation.SetNdiHbConfig: return DeviceOperation.GetNdiHbConfig;
+        case DeviceOperation.SetNdiHxConfig: return DeviceOperation.GetNdiHxConfig;
+        case DeviceOperation.SetNdiHbEncoder: return DeviceOperation.GetNdiHbEncoder;
+        case DeviceOperation.SetNdiHxEncoder: return DeviceOperation.GetNdiHxEncoder;
+        case DeviceOperation.SetNetEncoder: return DeviceOperation.GetNetEncoder;
+        case DeviceOperation.SetInputAudio: return DeviceOperation.GetInputAudio;
+        case DeviceOperation.SetAudioEncoder: return DeviceOperation.GetAudioEncoders;
+        case DeviceOperation.SetVideoInput: return DeviceOperation.GetEncoderCapture;
+        case DeviceOperation.SetHostname: return DeviceOperation.GetHostname;
+        case DeviceOperation.SetOutputResolution: return DeviceOperation.GetOutputSummary;
+        case DeviceOperation.SetOutputAudio: return DeviceOperation.GetOutputAudio;
+        case DeviceOperation.SetOutputGain: return DeviceOperation.GetDecoderStatus; }
       switch(operation){
         case DeviceOperation.SetWorkMode: return DeviceOperation.GetWorkMode;
         case DeviceOperation.SelectSource:case DeviceOperation.RecallPreset: return DeviceOperation.GetDecoderStatus;
@@ -314,13 +314,13 @@ namespace Torsaren.Crestron.Core {
       if(operation==DeviceOperation.SetOutput&&_state.Capabilities.Supports("SingleWindowDock"))return DeviceOperation.GetOutputs;
       if(operation==DeviceOperation.SetOutput&&_adapter.Family==AdapterFamily.N50N60)return DeviceOperation.GetOutputAudio;
       if(operation==DeviceOperation.SetOutput&&_adapter.Family==AdapterFamily.N5N6)return DeviceOperation.GetOutputs;
-      switch((int)operation){case 19:return DeviceOperation.GetPresets;case 54:return DeviceOperation.GetNdiHbConfig;case 56:return DeviceOperation.GetNdiHxConfig;case 58:return DeviceOperation.GetNdiHbEncoder;case 60:return DeviceOperation.GetNdiHxEncoder;case 64:return DeviceOperation.GetNetEncoder;case 66:return DeviceOperation.GetInputAudio;case 68:return DeviceOperation.GetAudioEncoders;case 72:return DeviceOperation.GetOutputSummary;case 74:return DeviceOperation.GetOutputAudio;default:return null;} }
+      switch(operation){case DeviceOperation.RecallPreset:return DeviceOperation.GetPresets;case DeviceOperation.SetNdiHbConfig:return DeviceOperation.GetNdiHbConfig;case DeviceOperation.SetNdiHxConfig:return DeviceOperation.GetNdiHxConfig;case DeviceOperation.SetNdiHbEncoder:return DeviceOperation.GetNdiHbEncoder;case DeviceOperation.SetNdiHxEncoder:return DeviceOperation.GetNdiHxEncoder;case DeviceOperation.SetNetEncoder:return DeviceOperation.GetNetEncoder;case DeviceOperation.SetInputAudio:return DeviceOperation.GetInputAudio;case DeviceOperation.SetAudioEncoder:return DeviceOperation.GetAudioEncoders;case DeviceOperation.SetOutputResolution:return DeviceOperation.GetOutputSummary;case DeviceOperation.SetOutputAudio:return DeviceOperation.GetOutputAudio;default:return null;} }
     static bool CausesRestart(DeviceOperation operation) { return operation==DeviceOperation.SetWorkMode||operation==DeviceOperation.SetFourKOwner||operation==DeviceOperation.SetNetwork||operation==DeviceOperation.Reboot||operation==DeviceOperation.FactoryReset; }
     bool VerifyExpected(QueuedOperation source, JsonValue readback) {
       if(_state.Capabilities.Supports("Matrix"))return CubeX1Adapter.Verify(source.Operation,source.Arguments,readback);
       if(_state.Capabilities.Supports("RecorderChannels"))return CubeR1Adapter.Verify(source.Operation,source.Arguments,readback);
       if(_state.Capabilities.Supports("Multiview"))return D350Adapter.Verify(source.Operation,source.Arguments,readback);
-      if((int)source.Operation>=50)return QsysOperations.Verify(source.Operation,source.Arguments,readback,_state);
+      if(source.Operation>=DeviceOperation.GetEncodingMode)return QsysOperations.Verify(source.Operation,source.Arguments,readback,_state);
       // Mode is checked against _state, which Apply has updated from the readback. A requested
       // mode containing neither "enc" nor "dec" fails.
       if(source.Operation==DeviceOperation.SetWorkMode){ string expected=source.Arguments.Get("mode").AsString(string.Empty); if(expected.IndexOf("enc",StringComparison.OrdinalIgnoreCase)>=0)return _state.Mode==WorkMode.Encode; if(expected.IndexOf("dec",StringComparison.OrdinalIgnoreCase)>=0)return _state.Mode==WorkMode.Decode||_state.Mode==WorkMode.DecoderOnly; return false; }
@@ -385,8 +385,8 @@ namespace Torsaren.Crestron.Core {
     void RefreshMatrix(QueuePriority priority,bool extended){ foreach(int id in _matrixSubscriptions)Execute(DeviceOperation.GetMatrixPanel,JsonValue.Object().Set("panel_id",JsonValue.From(id)),priority,"matrix:panel:"+id,null); foreach(var op in new[]{DeviceOperation.GetSystemState,DeviceOperation.GetSources,DeviceOperation.GetPreparePull})Execute(op,JsonValue.Object(),priority,"matrix:"+op,null); if(extended)foreach(var op in new[]{DeviceOperation.GetMatrixPanels,DeviceOperation.GetDeviceInfo,DeviceOperation.GetHostname,DeviceOperation.GetRedundancy})Execute(op,JsonValue.Object(),priority,"matrix:"+op,null); }
     static DeviceOperation? MatrixVerification(DeviceOperation op){ if(op==DeviceOperation.SetPreparePull)return DeviceOperation.GetPreparePull; if(op==DeviceOperation.MatrixRoute||op==DeviceOperation.MatrixLock||op==DeviceOperation.MatrixPresetAdd||op==DeviceOperation.MatrixPresetSaveAs||op==DeviceOperation.MatrixPresetRecall||op==DeviceOperation.MatrixPresetDelete)return DeviceOperation.GetMatrixPanel; return null; }
     bool PrepareMatrix(QueuedOperation item){
-      // Only operation values 102–108 get the panel check.
-      if((int)item.Operation<102||(int)item.Operation>108)return false;
+      // Only MatrixRoute through MatrixPresetDelete get the panel check.
+      if(item.Operation<DeviceOperation.MatrixRoute||item.Operation>DeviceOperation.MatrixPresetDelete)return false;
       // Prepared is set before the read, so the item is sent directly when it comes back.
       int panel; try{panel=CubeX1Adapter.Id(item.Arguments,"panel_id");}catch(Exception ex){if(item.Callback!=null)item.Callback(item.Operation,Failure(CanonicalError.InvalidParameter,ex.Message));ProcessNext();return true;} item.Prepared=true;
       _queue.Insert(0,new QueuedOperation{Operation=DeviceOperation.GetMatrixPanel,Arguments=JsonValue.Object().Set("panel_id",JsonValue.From(panel)),Priority=QueuePriority.High,Sequence=++_sequence,Callback=delegate(DeviceOperation op,AdapterResult read){
@@ -441,7 +441,7 @@ namespace Torsaren.Crestron.Core {
     /// Fresh for 45 s after the last telemetry; a clock earlier than the receive time counts as
     /// stale.
     /// </summary>
-    public bool RealtimeFresh{get{lock(_sync)return _realtimeStarted&&_state.Connection==ConnectionPhase.Online&&_realtimeReceivedAt>=0&&_clock.UnixSeconds>=_realtimeReceivedAt&&_clock.UnixSeconds-_realtimeReceivedAt<=45;}}
+    public bool RealtimeFresh{get{lock(_sync)return _realtimeStarted&&_state.Connection==ConnectionPhase.Online&&_realtimeReceivedAt>=0&&_clock.UnixSeconds>=_realtimeReceivedAt&&_clock.UnixSeconds-_realtimeReceivedAt<=RealtimeCodecProjection.FreshnessSeconds;}}
     public string RealtimeStatus{get{lock(_sync)return _realtimeStatus;}}
     /// <summary>
     /// Any nonzero value enables it.

@@ -12,10 +12,9 @@ namespace Torsaren.Crestron.Core
     {
         public static bool Supports(AdapterFamily family, DeviceOperation op)
         {
-            int n = (int)op;
-            // Only operations numbered 50–82 belong to this transport; anything outside is
-            // unsupported for every family.
-            if (n < 50 || n > 82) return false;
+            // Only operations from GetEncodingMode to GetIdentitySerial belong to this transport;
+            // anything outside is unsupported for every family.
+            if (op < DeviceOperation.GetEncodingMode || op > DeviceOperation.GetIdentitySerial) return false;
             // Identity reads are decided before the family branches, so U4 and N5N6 never get
             // them.
             if (op == DeviceOperation.GetIdentityLinks || op == DeviceOperation.GetIdentitySerial) return family == AdapterFamily.N50N60;
