@@ -36,7 +36,7 @@ namespace IxveVio
         public TorsarenRecordCallback RecordCallback { get; set; }
         public TorsarenSystemCallback SystemCallback { get; set; }
 
-        public TorsarenRuntimeBridge() : base()
+        public TorsarenRuntimeBridge()
         {
             TorsarenRuntime.Initialize();
         }
@@ -454,7 +454,7 @@ namespace IxveVio
             // The panel is watched and republished before GetMatrixPanel is queued. The stored panel
             // id changes even without a session.
             if (_bridge.Session != null) { _bridge.Session.WatchMatrixPanel(id); PublishMatrix(_bridge.Session.State); }
-            Execute((ushort)DeviceOperation.GetMatrixPanel, JsonValue.Object().Set("panel_id", JsonValue.From((int)id)).ToString());
+            Execute((ushort)DeviceOperation.GetMatrixPanel, JsonValue.Object().Set("panel_id", JsonValue.From(id)).ToString());
         }
         public void CubeX1SetPage(ushort kind, ushort page)
         {
@@ -468,7 +468,7 @@ namespace IxveVio
         {
             // Input 0 is sent as JSON null. CubeX1SelectSource refuses 0, so clearing an output
             // goes through this method directly.
-            Execute((ushort)DeviceOperation.MatrixRoute, JsonValue.Object().Set("panel_id", JsonValue.From((int)panel)).Set("output_id", JsonValue.From((int)output)).Set("input_id", input == 0 ? JsonValue.Null() : JsonValue.From((int)input)).ToString());
+            Execute((ushort)DeviceOperation.MatrixRoute, JsonValue.Object().Set("panel_id", JsonValue.From(panel)).Set("output_id", JsonValue.From(output)).Set("input_id", input == 0 ? JsonValue.Null() : JsonValue.From(input)).ToString());
         }
         public void CubeX1SelectSource(ushort panel, ushort output, ushort input)
         {
@@ -477,7 +477,7 @@ namespace IxveVio
         }
         public void CubeX1Lock(ushort panel, ushort output, ushort locked)
         {
-            Execute((ushort)DeviceOperation.MatrixLock, JsonValue.Object().Set("panel_id", JsonValue.From((int)panel)).Set("output_id", JsonValue.From((int)output)).Set("lock", JsonValue.From(locked != 0)).ToString());
+            Execute((ushort)DeviceOperation.MatrixLock, JsonValue.Object().Set("panel_id", JsonValue.From(panel)).Set("output_id", JsonValue.From(output)).Set("lock", JsonValue.From(locked != 0)).ToString());
         }
         public void CubeX1Preset(ushort panel, ushort preset, string name, ushort action)
         {
@@ -485,7 +485,7 @@ namespace IxveVio
             // The action is added to MatrixPresetAdd's numeric value. Action 0 sends
             // MatrixPresetAdd and 1–4 send the next four DeviceOperation values. Execute rejects
             // a sum that is not a defined operation.
-            Execute((ushort)((ushort)DeviceOperation.MatrixPresetAdd + action), JsonValue.Object().Set("panel_id", JsonValue.From((int)panel)).Set("preset_id", JsonValue.From((int)preset)).Set("name", JsonValue.From(name ?? "")).ToString());
+            Execute((ushort)(DeviceOperation.MatrixPresetAdd + action), JsonValue.Object().Set("panel_id", JsonValue.From(panel)).Set("preset_id", JsonValue.From(preset)).Set("name", JsonValue.From(name ?? "")).ToString());
         }
         public void CubeX1PreparePull(ushort enabled) { Execute((ushort)DeviceOperation.SetPreparePull, JsonValue.Object().Set("prepare_pull", JsonValue.From(enabled != 0)).ToString()); }
         private void PublishMatrix(CanonicalState s)
@@ -493,7 +493,7 @@ namespace IxveVio
             bool online = s.Connection == ConnectionPhase.Online && s.Capabilities.Supports("Matrix");
             // An unknown panel or an offline session uses an empty object, so every Get below
             // returns defaults and counts read 0.
-            JsonValue panel; bool panelValid = online && s.Matrix.Panels.TryGetValue((int)_matrixPanel, out panel); panel = panelValid ? s.Matrix.Panels[(int)_matrixPanel] : JsonValue.Object();
+            JsonValue panel; bool panelValid = online && s.Matrix.Panels.TryGetValue(_matrixPanel, out panel); panel = panelValid ? s.Matrix.Panels[_matrixPanel] : JsonValue.Object();
             if (CubeX1PanelCallback != null) CubeX1PanelCallback(Flag(panelValid), _matrixPanel, Word(panel.Get("panel_inputs").ArrayValue.Count), Word(panel.Get("panel_outputs").ArrayValue.Count), Word(panel.Get("panel_templates").ArrayValue.Count), Safe(panel.Get("name").AsString("")));
             // Kinds 1–4 are panel inputs, panel outputs, panel templates and the panel list.
             JsonValue[] collections = { panel.Get("panel_inputs"), panel.Get("panel_outputs"), panel.Get("panel_templates"), online ? s.Matrix.PanelList : JsonValue.Array() };
@@ -545,7 +545,7 @@ namespace IxveVio
         }
         private JsonValue Target()
         {
-            return JsonValue.Object().Set("output_id", JsonValue.From(_canvasOutput)).Set("pos_id", JsonValue.From((int)_canvasPosition));
+            return JsonValue.Object().Set("output_id", JsonValue.From(_canvasOutput)).Set("pos_id", JsonValue.From(_canvasPosition));
         }
         public void TakeSource(string streamId)
         {
@@ -553,15 +553,15 @@ namespace IxveVio
         }
         public void TakePreview(ushort previewId)
         {
-            Execute((ushort)DeviceOperation.SelectPreview, Target().Set("preview_id", JsonValue.From((int)previewId)).ToString());
+            Execute((ushort)DeviceOperation.SelectPreview, Target().Set("preview_id", JsonValue.From(previewId)).ToString());
         }
         public void ApplyLayout(ushort layoutId)
         {
-            Execute((ushort)DeviceOperation.SelectLayout, Target().Set("layout_id", JsonValue.From((int)layoutId)).ToString());
+            Execute((ushort)DeviceOperation.SelectLayout, Target().Set("layout_id", JsonValue.From(layoutId)).ToString());
         }
         public void ClearCanvasWindow() { Execute((ushort)DeviceOperation.ClearWindow, Target().ToString()); }
         public void AddSourceToPreview(string streamId) { Execute((ushort)DeviceOperation.AddPreview, JsonValue.Object().Set("stream_id", JsonValue.From(streamId)).ToString()); }
-        public void RemovePreviewEntry(ushort previewId) { Execute((ushort)DeviceOperation.RemovePreview, JsonValue.Object().Set("preview_id", JsonValue.From((int)previewId)).ToString()); }
+        public void RemovePreviewEntry(ushort previewId) { Execute((ushort)DeviceOperation.RemovePreview, JsonValue.Object().Set("preview_id", JsonValue.From(previewId)).ToString()); }
         public void SelectMultiviewRow(ushort kind, ushort slot)
         {
             // The operation is picked before validation so every failure is reported under the
@@ -591,7 +591,7 @@ namespace IxveVio
             {
                 JsonValue rows = online ? ListRows(state, kind) : JsonValue.Array();
                 int pages = Math.Max(1, (rows.ArrayValue.Count + 9) / 10);
-                _listPages[kind - 1] = Word(Math.Min((int)_listPages[kind - 1], pages));
+                _listPages[kind - 1] = Word(Math.Min(_listPages[kind - 1], pages));
                 if (ListPageCallback != null) ListPageCallback((ushort)kind, _listPages[kind - 1], Word(pages), Word(rows.ArrayValue.Count));
                 if (ListRowCallback != null) for (int row = 1; row <= 10; row++)
                 {
@@ -902,7 +902,7 @@ namespace IxveVio
             ushort[] values = { channel1, channel2, channel3, channel4, channel5, channel6, channel7, channel8 };
             var mapping = JsonValue.Array();
             for (int i = 0; i < values.Length; i++)
-                mapping.ArrayValue.Add(JsonValue.Object().Set("output_channel", JsonValue.From(i + 1)).Set("source_channel", JsonValue.From((int)values[i])));
+                mapping.ArrayValue.Add(JsonValue.Object().Set("output_channel", JsonValue.From(i + 1)).Set("source_channel", JsonValue.From(values[i])));
             Execute((ushort)DeviceOperation.SetOutputAudio, JsonValue.Object().Set("hdmi_channels_mapping", mapping).ToString());
         }
         public void SetLineMapping(ushort left, ushort right)
@@ -916,8 +916,8 @@ namespace IxveVio
             // This deep copy keeps the edit from modifying the live state tree. Only entries 0 and
             // 1 (left and right) change; the other six are sent back as they were reported.
             JsonValue mapping = JsonValue.Parse(existing.ToString());
-            mapping.ArrayValue[0].Set("source_channel", JsonValue.From((int)left));
-            mapping.ArrayValue[1].Set("source_channel", JsonValue.From((int)right));
+            mapping.ArrayValue[0].Set("source_channel", JsonValue.From(left));
+            mapping.ArrayValue[1].Set("source_channel", JsonValue.From(right));
             Execute((ushort)DeviceOperation.SetOutputAudio, JsonValue.Object().Set("line_out_channels_mapping", mapping).ToString());
         }
         public void SetN6AudioField(string field, string value)
@@ -997,7 +997,7 @@ namespace IxveVio
         }
         public void CubeSetLayout(ushort count)
         {
-            Execute((ushort)DeviceOperation.SelectLayout, JsonValue.Object().Set("count", JsonValue.From((int)count)).ToString());
+            Execute((ushort)DeviceOperation.SelectLayout, JsonValue.Object().Set("count", JsonValue.From(count)).ToString());
         }
         public void CubeRefreshRecord()
         {
@@ -1072,7 +1072,7 @@ namespace IxveVio
             }
             int total = online ? recorder.Sources.ArrayValue.Count : 0;
             int pages = Math.Max(1, (total + 9) / 10);
-            _cubePage = (ushort)Math.Min((int)_cubePage, pages);
+            _cubePage = (ushort)Math.Min(_cubePage, pages);
             if (CubeSourcePageCallback != null) CubeSourcePageCallback(_cubePage, Word(pages), Word(total));
             for (int row = 0; row < 10; row++)
             {
@@ -1405,12 +1405,10 @@ namespace IxveVio
             // Input resolution prefers the src_ dimensions, then width and height, then xRes and
             // yRes. A width or height alone is not enough, and the text fallbacks are used
             // instead.
-            string inputWidth = FirstTelemetry(data, new[] { input ? "src_xRes" : "xRes", "width", "xRes" });
-            string inputHeight = FirstTelemetry(data, new[] { input ? "src_yRes" : "yRes", "height", "yRes" });
+            string inputWidth = FirstTelemetry(data, new[] { "src_xRes", "width", "xRes" });
+            string inputHeight = FirstTelemetry(data, new[] { "src_yRes", "height", "yRes" });
             if (inputWidth.Length > 0 && inputHeight.Length > 0) return inputWidth + "x" + inputHeight;
-            return input
-                ? FirstTelemetry(data, new[] { "input_resolution", "src_resolution", "resolution" })
-                : FirstTelemetry(data, new[] { "resolution", "actual_resolution" });
+            return FirstTelemetry(data, new[] { "input_resolution", "src_resolution", "resolution" });
         }
         private static string SuppressWithoutSignal(JsonValue input, string value)
         {

@@ -335,7 +335,7 @@ namespace Torsaren.Crestron.Core
             normalized = JsonValue.Object().Set("video_encode", video).Set("audio_encode", audio)
                 .Set("video_source", CopyScalars(root.Get("video_source"), "source", "resolution", "color_format", "color_depth", "color_space", "frame_rate", "signal"))
                 .Set("audio_source", CopyScalars(root.Get("audio_source"), "source", "samplerate", "channels", "signal"))
-                .Set("received_at_unix", JsonValue.From((double)receivedAt));
+                .Set("received_at_unix", JsonValue.From(receivedAt));
             return true;
         }
         /// <summary>
@@ -457,7 +457,7 @@ namespace Torsaren.Crestron.Core
         public void Disconnect() { if (_session != null) _session.Disconnect(); }
         public void Refresh() { if (_session != null) _session.RefreshCore(); }
         public void SetPollingInterval(ushort seconds) { if (_session != null) _session.SetPollingInterval(seconds); }
-        public void RecallPreset(ushort id) { Execute(DeviceOperation.RecallPreset, JsonValue.Object().Set("id", JsonValue.From((int)id)), "preset:recall"); }
+        public void RecallPreset(ushort id) { Execute(DeviceOperation.RecallPreset, JsonValue.Object().Set("id", JsonValue.From(id)), "preset:recall"); }
         public void SetMode(string mode) { Execute(DeviceOperation.SetWorkMode, JsonValue.Object().Set("mode", JsonValue.From(mode)), "mode:set"); }
         /// <summary>
         /// The ushort is cast straight to DeviceOperation. Empty arguments become an empty object,

@@ -215,7 +215,7 @@ namespace Torsaren.Crestron.Core
             if (row.Kind == JsonKind.Null) return false;
             // A missing stream_id reads as null and never matches. A cleared window must therefore
             // show an empty stream_id, not an absent one.
-            return row.Get("stream_id").AsString(null as string) == (op == DeviceOperation.ClearWindow ? "" : args.Get("stream_id").AsString(""));
+            return row.Get("stream_id").AsString(null) == (op == DeviceOperation.ClearWindow ? "" : args.Get("stream_id").AsString(""));
         }
     }
 

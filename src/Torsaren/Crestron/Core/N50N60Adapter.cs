@@ -83,7 +83,7 @@ namespace Torsaren.Crestron.Core
         /// timecode writing differ. Model names match case-insensitively, and any other model
         /// string gets none of those three features.
         /// </summary>
-        public override Torsaren.Crestron.Core.CapabilitySet CreateCapabilities(string model)
+        public override CapabilitySet CreateCapabilities(string model)
         {
             CapabilitySet capabilities = new CapabilitySet { PresetMinimum = 0, PresetMaximum = 99 };
             string[] enabled = { "Encode", "Decode", "ModeSwitch", "NDIHB", "NDIHX", "SRT", "RTSP", "RTMP",

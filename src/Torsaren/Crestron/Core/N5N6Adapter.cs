@@ -31,7 +31,7 @@ namespace Torsaren.Crestron.Core
         /// tally. SDI input and output apply only to N5, and HDMI only to N6, matched
         /// case-insensitively.
         /// </summary>
-        public override Torsaren.Crestron.Core.CapabilitySet CreateCapabilities(string model)
+        public override CapabilitySet CreateCapabilities(string model)
         {
             CapabilitySet capabilities = new CapabilitySet { PresetMinimum = 1, PresetMaximum = 10 };
             string[] enabled = { "Encode", "Decode", "ModeSwitch", "NDIHB", "NDIHX", "Preset", "Source",
