@@ -108,8 +108,8 @@ namespace IxveVio
         /// would wrap to a small number.
         /// </summary>
         public ushort Supports(string capability) { return _bridge.Session != null && _bridge.Session.State.Capabilities.Supports(capability) ? (ushort)1 : (ushort)0; }
-        public ushort PresetCount() { return _bridge.Session == null ? (ushort)0 : (ushort)Math.Min(65535, _bridge.Session.State.Presets.Count); }
-        public ushort OutputCount() { return _bridge.Session == null ? (ushort)0 : (ushort)Math.Min(65535, _bridge.Session.State.Outputs.Count); }
+        public ushort PresetCount() { return _bridge.Session == null ? (ushort)0 : (ushort)Math.Min(ushort.MaxValue, _bridge.Session.State.Presets.Count); }
+        public ushort OutputCount() { return _bridge.Session == null ? (ushort)0 : (ushort)Math.Min(ushort.MaxValue, _bridge.Session.State.Outputs.Count); }
         public string FourKOwner() { return _bridge.Session == null ? string.Empty : Safe(_bridge.Session.State.FourKOutputId); }
         public void RecallPreset(ushort id) { Execute((ushort)DeviceOperation.RecallPreset, "{\"id\":" + id.ToString() + "}"); }
         public void SetMode(string mode)
@@ -291,7 +291,7 @@ namespace IxveVio
         /// Clamps to 0..65535 and truncates fractions: -3 gives 0, 12.7 gives 12, 70000 gives
         /// 65535.
         /// </summary>
-        private static ushort Word(double value) { return value <= 0 ? (ushort)0 : value >= 65535 ? (ushort)65535 : (ushort)value; }
+        private static ushort Word(double value) { return value <= 0 ? (ushort)0 : value >= ushort.MaxValue ? ushort.MaxValue : (ushort)value; }
         private void Unsubscribe()
         {
             if (_subscribedSession != null) _subscribedSession.StateChanged -= OnStateChanged;
@@ -632,7 +632,7 @@ namespace IxveVio
             if (_bridge.Session != null) { PublishPresetNavigation(_bridge.Session.State); PublishDock(_bridge.Session.State); }
         }
         public void PreviousPresetPage() { SetPresetPage(_presetPage > 1 ? (ushort)(_presetPage - 1) : (ushort)1); }
-        public void NextPresetPage() { SetPresetPage(_presetPage < 65535 ? (ushort)(_presetPage + 1) : _presetPage); }
+        public void NextPresetPage() { SetPresetPage(_presetPage < ushort.MaxValue ? (ushort)(_presetPage + 1) : _presetPage); }
         public void PreviousPreset() { RecallAdjacentPreset(-1); }
         public void NextPreset() { RecallAdjacentPreset(1); }
         /// <summary>
@@ -993,7 +993,7 @@ namespace IxveVio
         {
             // Next stops at 65535 and previous at 1. PublishRecorder then clamps to the real page
             // count.
-            CubeSetPage(next != 0 ? (ushort)Math.Min(65535, _cubePage + 1) : (ushort)Math.Max(1, _cubePage - 1));
+            CubeSetPage(next != 0 ? (ushort)Math.Min(ushort.MaxValue, _cubePage + 1) : (ushort)Math.Max(1, _cubePage - 1));
         }
         public void CubeSetLayout(ushort count)
         {
@@ -1061,7 +1061,7 @@ namespace IxveVio
             bool channelsValid = online && recorder.ChannelsValid;
             if (CubeRecordCallback != null) CubeRecordCallback(Flag(statusValid), Flag(statusValid && s.Record.Recording),
                 Flag(statusValid && recorder.Saving), Flag(channelsValid), channelsValid ? Word(recorder.ChannelCount) : (ushort)0,
-                online && recorder.Mode >= 0 ? Word(recorder.Mode) : (ushort)65535);
+                online && recorder.Mode >= 0 ? Word(recorder.Mode) : ushort.MaxValue);
             if (CubeChannelCallback != null) for (int i = 0; i < 9; i++)
             {
                 JsonValue channel = channelsValid ? CubeR1Adapter.Channel(recorder.Channels, i) : JsonValue.Null();
