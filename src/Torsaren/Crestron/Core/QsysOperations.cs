@@ -54,7 +54,7 @@ namespace Torsaren.Crestron.Core
                 // Writing the SEI timecode needs the NetSeiTimecodeWrite capability, and a null
                 // state refuses it.
                 case DeviceOperation.GetNetEncoder: case DeviceOperation.SetNetEncoder: if(op==DeviceOperation.SetNetEncoder && a.Get("timecodecsei_mode").Kind!=JsonKind.Null){if(state==null||!state.Capabilities.Supports("NetSeiTimecodeWrite")) throw new NotSupportedException("Net SEI timecode is read-only on this product.");} path="/api/codec/encoder/multi_protocol/"+(op==DeviceOperation.GetNetEncoder?"get":"set"); method="POST"; body=op==DeviceOperation.GetNetEncoder?JsonValue.Object():NetBody(a,Section(state,"net")); break;
-                case DeviceOperation.GetInputAudio: if(n60){string mc = QsysProjection.ReadField(state,"encodingMode","encode_mode"); string types = a.Get("types").AsString(mc.IndexOf("hb",StringComparison.Ordinal)>=0?"ndi-full":"ndi-hx"); OneOf(types,"ndi-full","ndi-hx","multi_protocol"); path="/api/codec/audio/get?types="+types;} else path="/api/encoder/audio/get.json?types="+ReadN6Type(a,state); break;
+                case DeviceOperation.GetInputAudio: if(n60){string currentMode = QsysProjection.ReadField(state,"encodingMode","encode_mode"); string types = a.Get("types").AsString(currentMode.IndexOf("hb",StringComparison.Ordinal)>=0?"ndi-full":"ndi-hx"); OneOf(types,"ndi-full","ndi-hx","multi_protocol"); path="/api/codec/audio/get?types="+types;} else path="/api/encoder/audio/get.json?types="+ReadN6Type(a,state); break;
                 // N50N60 sends only the source, under "source"; other families send "signal" plus
                 // volume, where gain takes precedence over volume. Throws when nothing would be
                 // sent.
@@ -62,7 +62,7 @@ namespace Torsaren.Crestron.Core
                 case DeviceOperation.GetAudioEncoders: path = "/api/codec/audio/encode/list"; break;
                 case DeviceOperation.SetAudioEncoder: path = "/api/codec/audio/encode/set"; method = "POST"; body = AudioEncoderBody(a, Section(state, "audioEncoders")); break;
                 // Source also accepts line-in, but only sdi and hdmi pass here.
-                case DeviceOperation.SetVideoInput: path="/api/encoder/select_video_source.json";method="POST";string video_source=Source(a.Get("source").AsString(a.Get("video_source").AsString("")));OneOf(video_source,"sdi","hdmi");body=JsonValue.Object().Set("video_source",JsonValue.From(video_source));break;
+                case DeviceOperation.SetVideoInput: path="/api/encoder/select_video_source.json";method="POST";string videoSource=Source(a.Get("source").AsString(a.Get("video_source").AsString("")));OneOf(videoSource,"sdi","hdmi");body=JsonValue.Object().Set("video_source",JsonValue.From(videoSource));break;
                 // N50N60 only requires a non-empty name and escapes it into the query string; the
                 // other families apply full hostname rules.
                 case DeviceOperation.SetHostname: string hostname=a.Get("name").AsString(a.Get("hostname").AsString("")); if(n60){if(string.IsNullOrEmpty(hostname))throw new ArgumentException("Device name is required.");}else ValidateHostname(hostname); if(n60){path="/api/systemctrl/system/setHostname?name="+Uri.EscapeDataString(hostname);} else{path="/api/v1/system/modify-hostname";method="POST";body=JsonValue.Object().Set("hostname",JsonValue.From(hostname));} break;
@@ -194,10 +194,10 @@ namespace Torsaren.Crestron.Core
             if(expected.Kind==JsonKind.Array){if(actual.Kind!=JsonKind.Array||actual.ArrayValue.Count!=expected.ArrayValue.Count)return false;for(int i=0;i<expected.ArrayValue.Count;i++)if(!Contains(actual.ArrayValue[i],expected.ArrayValue[i]))return false;return true;}
             // Scalars compare by string form, and a null actual never matches.
             if(expected.Kind!=JsonKind.Object)return actual.Kind!=JsonKind.Null&&actual.AsString(null)==expected.AsString(null);
-            if(actual.Kind!=JsonKind.Object||expected.ObjectValue.Count==0)return false;bool cond=false;
+            if(actual.Kind!=JsonKind.Object||expected.ObjectValue.Count==0)return false;bool compared=false;
             // output_id and pos_id are never compared. An expected object holding only those keys,
             // or no keys at all, yields false. Extra keys in actual are ignored.
-            foreach(KeyValuePair<string,JsonValue> kv in expected.ObjectValue)if(kv.Key!="output_id"&&kv.Key!="pos_id"){cond=true;if(!Contains(actual.Get(kv.Key),kv.Value))return false;}return cond;
+            foreach(KeyValuePair<string,JsonValue> kv in expected.ObjectValue)if(kv.Key!="output_id"&&kv.Key!="pos_id"){compared=true;if(!Contains(actual.Get(kv.Key),kv.Value))return false;}return compared;
         }
         public static JsonValue Section(CanonicalState state,string key){return state!=null&&state.Qsys!=null?state.Qsys.Get(key):JsonValue.Null();}
         /// <summary>

@@ -110,7 +110,7 @@ namespace Torsaren.Crestron.Core
                     AdapterResult f = Failure(CanonicalError.CommandRejected, code == 4011 ? "Selected interface does not own 4K output (4011)." : "U4 business code " + code + ": " + root.Get("msg").AsString("Device error"));
                     f.DeviceCode = code.ToString(CultureInfo.InvariantCulture);
                     return f;
-                case 429: AdapterResult rr = Failure(CanonicalError.DeviceBusy, "U4 business code 429: " + root.Get("msg").AsString("Device error")); rr.DeviceCode = code.ToString(CultureInfo.InvariantCulture); return rr;
+                case 429: AdapterResult busy = Failure(CanonicalError.DeviceBusy, "U4 business code 429: " + root.Get("msg").AsString("Device error")); busy.DeviceCode = code.ToString(CultureInfo.InvariantCulture); return busy;
                 case 400: AdapterResult bad = Failure(CanonicalError.InvalidParameter, "U4 business code 400: " + root.Get("msg").AsString("Device error")); bad.DeviceCode = code.ToString(CultureInfo.InvariantCulture); return bad;
                 default: AdapterResult dev = Failure(CanonicalError.ApiError, "U4 business code " + code + ": " + root.Get("msg").AsString("Device error")); dev.DeviceCode = code.ToString(CultureInfo.InvariantCulture); return dev;
             }
