@@ -47,7 +47,7 @@ namespace Torsaren.Crestron.Core
                 // Only the counts 1, 4 and 9 are accepted. They map to layout_id 1, 2 and 3, so 4
                 // channels are sent as layout_id 2 with layout_number 4. Any other count throws
                 // before a request is built.
-                case DeviceOperation.SelectLayout:int n=Integer(a,"count");int l=n==1?1:n==4?2:n==9?3:0;if(l==0)throw new ArgumentException("Channel count must be 1, 4 or 9.");p="/layout/setLayout.json";b=JsonValue.Object().Set("layout_id",JsonValue.From(l)).Set("layout_number",JsonValue.From(n));break;
+                case DeviceOperation.SelectLayout:int n=Integer(a,"count");int layoutId=n==1?1:n==4?2:n==9?3:0;if(layoutId==0)throw new ArgumentException("Channel count must be 1, 4 or 9.");p="/layout/setLayout.json";b=JsonValue.Object().Set("layout_id",JsonValue.From(layoutId)).Set("layout_number",JsonValue.From(n));break;
                 // stream_id, ip, disc_id and disc_name must be non-blank. server_on falls back to
                 // false and server_ip to an empty string. These keys match the rows that
                 // GetSources produces.

@@ -55,8 +55,8 @@ namespace Torsaren.Crestron.Core
             if (scheme < 0) return value;
             int start = scheme + 3;
             int at = value.IndexOf('@', start);
-            int slash = value.IndexOfAny(new[] { '/', '?', '#' }, start);
-            if (at < 0 || (slash >= 0 && at > slash)) return value;
+            int authorityEnd = value.IndexOfAny(new[] { '/', '?', '#' }, start);
+            if (at < 0 || (authorityEnd >= 0 && at > authorityEnd)) return value;
             return value.Substring(0, start) + "****@" + value.Substring(at + 1);
         }
     }
