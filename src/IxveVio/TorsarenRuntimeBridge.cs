@@ -1328,13 +1328,8 @@ namespace IxveVio
             }
             if (field == "bitratebps" || field == "connections")
             {
-                string mode = FirstTelemetry(q.Get("encodingMode"), new[] { "encode_mode", "select" });
-                // Bitrate and connections are blanked by the same mode and no-signal rules as the
-                // suppression check.
-                if ((business == "hb" && mode.Length > 0 && mode.IndexOf("hb", StringComparison.Ordinal) < 0 && mode != "0" && mode != "2") ||
-                    (business == "hx" && mode.Length > 0 && mode.IndexOf("hx", StringComparison.Ordinal) < 0 && mode != "1" && mode != "2") ||
-                    BooleanText(FirstNode(q.Get("capture"), new[] { "video_signal", "signal", "input_signal" })) == "0")
-                    return string.Empty;
+                // GetFeedback has already blanked these fields by SuppressBusinessMeasurement's mode
+                // and no-signal rules.
                 if (field == "connections") return FirstTelemetry(status, new[] { "connections", "connection_count", "connection_num" });
                 string bits = FirstTelemetry(status, new[] { "bitrate_bps" });
                 if (bits.Length > 0) return bits;
